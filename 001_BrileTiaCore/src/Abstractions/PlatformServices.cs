@@ -1,0 +1,13 @@
+namespace BrileTia.Core.Abstractions;
+
+/// <summary>
+/// Bundles every platform dependency so tweaks and actions receive one object through TweakContext.
+/// </summary>
+public sealed record PlatformServices(
+    IProcessManager Processes,
+    IPowerManager Power,
+    IServiceManager Services,
+    IRegistryStore Registry,
+    IMemoryManager Memory,
+    ISystemInfo System,
+    IClock Clock);

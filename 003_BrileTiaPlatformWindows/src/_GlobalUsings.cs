@@ -1,0 +1,6 @@
+global using System;
+global using System.Linq;
+global using System.Threading;
+global using System.Threading.Tasks;
+global using System.Collections;
+global using System.Collections.Generic;
