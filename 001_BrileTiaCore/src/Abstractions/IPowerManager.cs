@@ -14,7 +14,7 @@ public interface IPowerManager
     /// <summary>
     /// A null AC or DC value leaves that side of the setting untouched.
     /// </summary>
-    bool WriteValue(Guid scheme, Guid subGroup, Guid setting, uint? acValue, uint? dcValue);
+    bool WriteValue(Guid scheme, Guid subGroup, Guid setting, uint? acValue, uint? dcValue = null);
     PowerModeState GetPowerMode();
     bool SetPowerMode(PowerModeState mode);
 }

@@ -10,4 +10,12 @@ public sealed record PlatformServices(
     IRegistryStore Registry,
     IMemoryManager Memory,
     ISystemInfo System,
-    IClock Clock);
+    IClock Clock)
+{
+    public IElevation? Elevation { get; init; }
+
+    /// <summary>Opens the machine's counters; null where the platform has none.</summary>
+    public Func<ISystemCounters>? Counters { get; init; }
+
+    public ISystemCounters? CreateCounters() => Counters?.Invoke();
+}

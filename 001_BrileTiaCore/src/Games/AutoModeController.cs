@@ -2,8 +2,6 @@ using BrileTia.Core.Abstractions;
 using BrileTia.Core.Engine;
 using BrileTia.Core.Modes;
 using BrileTia.Core.Processes;
-using BrileTia.Core.Runtime;
-using BrileTia.Core.Sessions;
 
 namespace BrileTia.Core.Games;
 
@@ -42,7 +40,7 @@ public sealed class AutoModeController : IGameTracker
     /// <summary>
     /// Returns a copy, so callers can enumerate it outside the lock while Update changes the set.
     /// </summary>
-    public IReadOnlySet<ProcessKey> CurrentGames { get { lock (_gate) return [.. _games]; } }
+    public IReadOnlySet<ProcessKey> CurrentGames { get { lock (_gate) return new HashSet<ProcessKey>(_games); } }
     
     private readonly HashSet<ProcessKey> _games = [];
     private DetectedGame? _current;
@@ -68,10 +66,10 @@ public sealed class AutoModeController : IGameTracker
     public event Action<DetectedGame?>? GameChanged;
 
     /// <param name="currentGameAlive">false as soon as the recorded game has no process left.</param>
-    /// <param name="activeMode">the mode currently on, or <c>Off</c>.</param>
+    /// <param name="activeMode">the mode currently on, or <c>Normal</c>.</param>
     /// <returns>
     /// <see cref="AutoAction.DeactivateClean"/> when the game is gone, the mode was
-    /// turned on by this controller and is not <c>Off</c>.
+    /// turned on by this controller and is not <c>Normal</c>.
     /// </returns> 
     public AutoAction Update(DetectedGame? detected, bool currentGameAlive, ModeId activeMode, DateTimeOffset now)
     {
@@ -107,7 +105,7 @@ public sealed class AutoModeController : IGameTracker
                     // another thread would block.
                     GameChanged?.Invoke(null);
                     // Only a mode this controller turned on is turned off again.
-                    return wasActivatedByUs && activeMode != ModeId.Off
+                    return wasActivatedByUs && activeMode != ModeId.Normal
                         ? AutoAction.DeactivateClean
                         : AutoAction.None;
                 }
@@ -155,7 +153,7 @@ public sealed class AutoModeController : IGameTracker
         // every tick.
         if (!Enabled || _current is null || _activatedByUs) return AutoAction.None;
         // The user turned the mode off for this game; don't turn it back on.
-        if (activeMode == ModeId.Off && _declinedFor == _current.Key) return AutoAction.None;
+        if (activeMode == ModeId.Normal && _declinedFor == _current.Key) return AutoAction.None;
         _activatedByUs = true;
         return AutoAction.Activate;
     }

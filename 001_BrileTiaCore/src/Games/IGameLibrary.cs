@@ -1,7 +1,5 @@
 namespace BrileTia.Core.Games;
 
-public enum AutoAction { None, Activate, Restore }
-
 /// <summary>
 /// LastScanComplete is false when the last Scan was cancelled or partial, so its list may be short.
 /// </summary>

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using BrileTia.Core.Abstractions;
+using BrileTia.Core.Engine;
 
 namespace BrileTia.Core.Games
 {

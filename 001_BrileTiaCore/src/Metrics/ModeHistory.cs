@@ -46,7 +46,7 @@ public sealed class ModeHistory
                 // deleted ids). Keep the most recent entry per valid mode, so a bad
                 // file cannot throw or pivot the whole history off garbage data.
                 _results = stored
-                    .Where(r => Enum.IsDefined(r.Mode) && r.Mode != ModeId.Off)
+                    .Where(r => Enum.IsDefined(r.Mode) && r.Mode != ModeId.Normal)
                     .GroupBy(r => r.Mode)
                     .ToDictionary(g => g.Key, g => g.OrderBy(r => r.At).Last());
             }
@@ -71,7 +71,7 @@ public sealed class ModeHistory
     /// </summary>
     public void Record(ComparisonResult cmp, string? game, DateTimeOffset at)
     {
-        if (cmp.Phase != ComparisonPhase.Ready || cmp.Mode == ModeId.Off) return;
+        if (cmp.Phase != ComparisonPhase.Ready || cmp.Mode == ModeId.Normal) return;
         // A metric absent from the comparison is stored as null rather than zero, keeping "not
         // measured" distinct from "no change".
         var fps = cmp.Deltas.FirstOrDefault(d => d.Id == MetricId.Fps);

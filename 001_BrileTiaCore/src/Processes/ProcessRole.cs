@@ -11,5 +11,6 @@ namespace BrileTia.Core.Processes
         Boosted,
         Foreground,
         Background,
+        Windows,
     }
 }
