@@ -62,6 +62,7 @@ public sealed class StubMachine
     public StubMemoryManager Memory { get; } = new();
     public StubSystemInfo System { get; } = new();
     public StubClock Clock { get; } = new();
+    public StubCounters Counters { get; } = new();
 
-    public PlatformServices Platform => new(Processes, Power, Services, Registry, Memory, System, Clock);
+    public PlatformServices Platform => new(Processes, Power, Services, Registry, Memory, System, Clock) { Counters = () => Counters };
 }

@@ -84,6 +84,7 @@ public sealed class AutoModeController : IGameTracker
                     {
                         // The restarted process takes over without resetting _activatedByUs or
                         // _declinedFor, so a declined game stays declined after a restart.
+                        if (_declinedFor == _current.Key) _declinedFor = detected.Key;
                         Promote(detected);
                         _exitSince = null;
                         return AutoAction.None;
@@ -124,7 +125,7 @@ public sealed class AutoModeController : IGameTracker
                     else _pending = null;
                     // Still called on every tick while alive, so the mode is activated if Enabled
                     // was switched on after the game was found.
-                    return MaybeActivate(activeMode);
+                    return MaybeActivate();
                 }
             }
 
@@ -137,7 +138,7 @@ public sealed class AutoModeController : IGameTracker
             if (now - _pendingSince < StartDelay) return AutoAction.None;
 
             Promote(detected);
-            return MaybeActivate(activeMode);
+            return MaybeActivate();
         }
     }
 
@@ -147,13 +148,13 @@ public sealed class AutoModeController : IGameTracker
         GameChanged?.Invoke(game);
     }
 
-    private AutoAction MaybeActivate(ModeId activeMode)
+    private AutoAction MaybeActivate()
     {
         // _activatedByUs makes Activate a one-time request per game, not a request repeated on
         // every tick.
         if (!Enabled || _current is null || _activatedByUs) return AutoAction.None;
-        // The user turned the mode off for this game; don't turn it back on.
-        if (activeMode == ModeId.Normal && _declinedFor == _current.Key) return AutoAction.None;
+        // The user took control for this game (turned the mode off, or set one); don't override it.
+        if (_declinedFor == _current.Key) return AutoAction.None;
         _activatedByUs = true;
         return AutoAction.Activate;
     }

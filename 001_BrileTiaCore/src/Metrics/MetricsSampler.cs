@@ -115,8 +115,9 @@ public sealed class MetricsSampler
                 selfWs = p.WorkingSetBytes;
             }
 
-            // Processes the classifier did not map fall into the Windows bucket.
-            ProcessRole role = roleMap.TryGetValue(p.Key, out var r) ? r : ProcessRole.Windows;
+            // Processes the classifier did not map, or left Ignored (system pids, other sessions),
+            // fall into the Windows bucket.
+            ProcessRole role = roleMap.TryGetValue(p.Key, out var r) && r != ProcessRole.Ignored ? r : ProcessRole.Windows;
             // Self counts as Protected for the role counts.
             if (p.Pid == selfPid) role = ProcessRole.Protected;
 
