@@ -243,7 +243,7 @@ public static class GameLibraryParsing
         {
             if (file is null || string.IsNullOrWhiteSpace(file.RelativePath))
                 continue;
-            string[] segments = file.RelativePath.Split('\\', '/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            string[] segments = file.RelativePath.Split(['\\', '/'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             if (segments.Length == 0)
                 continue;
             // A folder on the exe's own path, not the file name, decides skipping;
