@@ -1,5 +1,6 @@
 using BrileTia.Core.Abstractions;
 using BrileTia.Core.Metrics;
+using BrileTia.Core.Modes;
 using BrileTia.Core.Processes;
 
 namespace BrileTia.Tests;
@@ -94,8 +95,8 @@ public class TelemetryTests
         var p = rig.M.Processes;
         p.Start(510, "notepad.exe");
         p.Start(700, "photoshop.exe");
-        rig.Settings.OptionsFor(BrileTia.Core.Modes.ModeId.Gaming).BoostApps = ["Photoshop"];
-        rig.Engine.Activate(BrileTia.Core.Modes.ModeId.Gaming, "user");
+        rig.Settings.OptionsFor(ModeId.Gaming).BoostApps = ["Photoshop"];
+        rig.Engine.Activate(ModeId.Gaming, "user");
         rig.Sampler.CollectAllApps = true;
         rig.Sample();
         Run(rig, (500, 0.8), (510, 0.8));
