@@ -22,7 +22,7 @@ public static class StartupTask
     /// twice, the later copy overwriting the earlier.
     /// </summary>
     private static readonly string[] AppFilePatterns =
-        ["BrileTiaBoost.exe", "*_cor3.dll", "BrileTiaBoost.dll", "BrileTia.*.dll", "BrileTiaBoost.runtimeconfig.json", "BrileTiaBoost.deps.json"];
+        ["ZenteRa.exe", "*_cor3.dll", "ZenteRa.dll", "BrileTia.*.dll", "ZenteRa.runtimeconfig.json", "ZenteRa.deps.json"];
 
     public static string InstallDirectory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), TaskName);

@@ -27,7 +27,7 @@ public sealed class FoundGame
 public sealed class AppSettings
 {
     public const int CurrentVersion = 4;
-    public const string SelfExeName = "neoxboost.exe";
+    public const string SelfExeName = "zentera.exe";
 
     public int Version { get; set; } = CurrentVersion;
 

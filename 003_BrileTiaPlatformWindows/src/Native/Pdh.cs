@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace BrileTia.Platform.Windows.Native;
 
 /// <summary>
-/// Minimal PDH interop for <see cref="SystemMonitor"/>'s held-handle counter
+/// Minimal PDH interop for <see cref="PdhCounters"/>'s held-handle counter
 /// samplers. Lets us keep a PDH query open across polls instead of Process.Start'ing
 /// a PowerShell subprocess that pays startup, Add-Type compile, and PDH
 /// instance-enumeration cost on every refresh.
