@@ -40,15 +40,17 @@ public sealed class WindowsMemoryManager : IMemoryManager
     public long? GetFreeAndZeroBytes()
     {
         if (!EnsurePrivilege()) return null;
-        int size = Marshal.SizeOf<SYSTEM_MEMORY_LIST_INFORMATION>();
+        // SYSTEM_MEMORY_LIST_INFORMATION: 24 ULONG_PTR page counts, ZeroPageCount and
+        // FreePageCount first.
+        int size = 24 * nint.Size;
         nint buffer = Marshal.AllocHGlobal(size);
         try
         {
             if (NativeMethods.NtQuerySystemInformation(SystemMemoryListInformation, buffer, size, out _)
                 != NativeMethods.StatusSuccess)
                 return null;
-            var info = Marshal.PtrToStructure<SYSTEM_MEMORY_LIST_INFORMATION>(buffer);
-            return (long)(info.ZeroPageCount + info.FreePageCount) * Environment.SystemPageSize;
+            long pages = Marshal.ReadIntPtr(buffer, 0) + Marshal.ReadIntPtr(buffer, nint.Size);
+            return pages * Environment.SystemPageSize;
         }
         finally { Marshal.FreeHGlobal(buffer); }
     }
@@ -90,20 +92,6 @@ public sealed class WindowsMemoryManager : IMemoryManager
         public ulong ullTotalVirtual;
         public ulong ullAvailVirtual;
         public ulong ullAvailExtendedVirtual;
-    }
-
-    /// <summary>Page counts of the physical memory lists (ULONG_PTR each).</summary>
-    [StructLayout(LayoutKind.Sequential)]
-    private struct SYSTEM_MEMORY_LIST_INFORMATION
-    {
-        public nuint ZeroPageCount;
-        public nuint FreePageCount;
-        public nuint ModifiedPageCount;
-        public nuint ModifiedNoWritePageCount;
-        public nuint BadPageCount;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public nuint[] PageCountByPriority;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public nuint[] RepurposedPagesByPriority;
-        public nuint ModifiedPageCountPageFile;
     }
 
     [StructLayout(LayoutKind.Sequential)]
