@@ -14,6 +14,10 @@ using BrileTia.Core.Processes;
 
 namespace BrileTia.App.ViewModels;
 
+/// <summary>What a row of the app list is to the mode: None for an ordinary app; each other value
+/// shows as its scan.st.* text.</summary>
+public enum AppStatus { None, Game, Front, Boosted, Protected, FreezeListed, Calmed, Frozen }
+
 /// <summary>
 /// The running apps as a list of rows, sorted by CPU or by memory, with
 /// the process counts and background usage of the latest sample.
@@ -174,7 +178,7 @@ public sealed class ScanViewModel : ObservableObject
         var frozenNow = new HashSet<string>(state.Summary.FrozenNameList, StringComparer.OrdinalIgnoreCase);
         // Unlisted apps count as calmed while the engine is throttling
         // outside the normal mode.
-        bool yielding = state.ActiveMode != ResourceMode.Normal && state.Summary.ProcessesThrottled > 0;
+        bool yielding = state.ActiveMode != Core.Modes.ModeId.Normal && state.Summary.ProcessesThrottled > 0;
 
         var rows = (scanned.Count > 0 ? scanned : s.BackgroundTop).ToList();
         // Everything frozen keeps a row, even when the listing missed it.
