@@ -76,9 +76,9 @@ public partial class App : Application
             if (switches.Contains("--restore") || quit)
             {
                 _host.Start();
-                // The reason is "setup" for --quit and "command-line" for --restore. byUser is
-                // false because neither comes from the widget.
-                _host.RestoreAllNow(quit ? "setup" : "command-line", byUser: false);
+                // The reason is "setup" for --quit and "command-line" for --restore. Neither is a
+                // session end, so the restore is not urgent.
+                _host.RestoreAllNow(quit ? "setup" : "command-line", urgent: false);
                 bool interrupted = _host.Engine.State.ActiveMode != ModeId.Normal
                     || _host.Engine.State.PendingRestoreCount > 0;
                 Cleanup();
@@ -162,7 +162,7 @@ public partial class App : Application
 
             // The restore runs at session end directly, since the app may be stopped before
             // ExitApp gets a chance.
-            SessionEnding += (_, ee) => { _sessionEnding = true; _host.RestoreAllNow("session-end", byUser: true); };
+            SessionEnding += (_, ee) => { _sessionEnding = true; _host.RestoreAllNow("session-end", urgent: true); };
             _startupComplete = true;
 
             // Signals counted before startup finished are replayed here, quit first. A quit that
@@ -170,7 +170,7 @@ public partial class App : Application
             if (Interlocked.Exchange(ref _pendingQuit, 0) > 0) { ExitApp(); return; }
             if (Interlocked.Exchange(ref _pendingShow, 0) > 0) SetWidgetVisible(true);
             if (Interlocked.Exchange(ref _pendingRestore, 0) > 0)
-                _host.ActivateAsync(ModeId.Normal, manual: true);
+                _host.ActivateAsync(ModeId.Normal, byUser: true);
         }
         catch (Exception ex)
         {
@@ -188,7 +188,7 @@ public partial class App : Application
         try { _host?.Log.Add(ActivityLevel.Error, "act.app.error", ex.GetType().Name + ": " + ex.Message); }
         catch (Exception) { }
         // Whatever did get applied before the failure must come back.
-        try { _host?.RestoreAllNow("startup-failed", byUser: false); }
+        try { _host?.RestoreAllNow("startup-failed", urgent: false); }
         catch (Exception) { }
         _exiting = true;
         Cleanup();
@@ -218,16 +218,16 @@ public partial class App : Application
         // The widget steps aside only when topmost and only when the HideOverFullscreen setting
         // allows it.
         bool aside = fs && !_fullscreenOverride
-            && _vm.Layer == WidgetLayer.AlwaysOnTop
+            && _vm.Layer == WidgetLayer.OnTop
             && _host.Settings.HideOverFullscreen;
         if (aside != _steppedAside) { _steppedAside = aside; UpdateWidgetVisibility(); }
 
         // The widget counts as hidden when a fullscreen app is present and the widget is either
         // not topmost or not shown.
-        bool hidden = fs && (_vm.Layer != WidgetLayer.AlwaysOnTop || !_widget.IsVisible);
+        bool hidden = fs && (_vm.Layer != WidgetLayer.OnTop || !_widget.IsVisible);
         // The occlusion test runs only for a visible, non-topmost widget. A topmost one cannot be
         // covered.
-        bool occluded = _widget.IsVisible && _vm.Layer != WidgetLayer.AlwaysOnTop
+        bool occluded = _widget.IsVisible && _vm.Layer != WidgetLayer.OnTop
             && NativeUi.IsOccluded(_widget);   // a window covers it
         bool live = _widget.IsVisible && !hidden && !occluded;
         _host.UiLive = live;
@@ -315,7 +315,7 @@ public partial class App : Application
     private void OnTrayMode(ModeId mode)
     {
         if (_vm is null || _host is null) return;
-        if (mode == ModeId.Normal) _host.ActivateAsync(ModeId.Normal, manual: true);
+        if (mode == ModeId.Normal) _host.ActivateAsync(ModeId.Normal, byUser: true);
         else _vm.SelectMode(mode);
     }
 
@@ -348,8 +348,8 @@ public partial class App : Application
             // restore takes time.
             try { _tray?.Dispose(); } catch (Exception) { }   // leave no ghost icon behind
             _tray = null;
-            // byUser is true only for session end, the same as the SessionEnding handler.
-            _host?.RestoreAllNow(_sessionEnding ? "session-end" : "exit", byUser: _sessionEnding);
+            // urgent is true only for session end, the same as the SessionEnding handler.
+            _host?.RestoreAllNow(_sessionEnding ? "session-end" : "exit", urgent: _sessionEnding);
             Cleanup();
             log?.Add(ActivityLevel.Info, "act.app.closed", sw.Elapsed.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture));
         }
@@ -408,7 +408,7 @@ public partial class App : Application
                     }
                     if (idx == 0) SetWidgetVisible(true);
                     else if (idx == 2) ExitApp();
-                    else _host?.ActivateAsync(ModeId.Normal, manual: true);
+                    else _host?.ActivateAsync(ModeId.Normal, byUser: true);
                 });
             }
         }) { IsBackground = true, Name = "ZenteRa signals", Priority = ThreadPriority.BelowNormal }.Start();
@@ -442,7 +442,7 @@ public partial class App : Application
             _host?.Log.Add(ActivityLevel.Error, "act.app.error", (e.ExceptionObject as Exception)?.Message ?? "fatal");
             // The process may be going down, so only the engine is deactivated. The rest of the
             // teardown is not attempted.
-            try { _host?.Engine.Deactivate("crash", byUser: true); } catch (Exception) { }
+            try { _host?.Engine.Deactivate("crash", urgent: true); } catch (Exception) { }
         };
         TaskScheduler.UnobservedTaskException += (_, e) =>
         {
@@ -458,7 +458,7 @@ public partial class App : Application
         if (!_exiting && _host is not null)
         {
             _exiting = true;
-            _host.RestoreAllNow(_sessionEnding ? "session-end" : "exit", byUser: _sessionEnding);
+            _host.RestoreAllNow(_sessionEnding ? "session-end" : "exit", urgent: _sessionEnding);
             Cleanup();
         }
         base.OnExit(e);

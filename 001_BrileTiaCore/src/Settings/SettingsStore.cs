@@ -7,15 +7,22 @@ namespace BrileTia.Core.Settings;
 public sealed class SettingsStore(string path)
 {
     private readonly string _path = path;
+    /// <summary>Set by the load that had to copy the file aside as .broken.</summary>
+    private bool _broken;
 
     public string FilePath => _path;
 
-    public AppSettings Load()
+    /// <param name="ok">false when a settings file was there but could not be used in full, so
+    /// defaults stand in for some or all of it.</param>
+    public AppSettings Load(out bool ok)
     {
         AppSettings? loaded = null;
+        var found = false;
+        _broken = false;
         try
         {
-            if (File.Exists(_path))
+            found = File.Exists(_path);
+            if (found)
                 loaded = Parse(File.ReadAllText(_path));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -36,6 +43,7 @@ public sealed class SettingsStore(string path)
             settings = new AppSettings();
             settings.Normalize();
         }
+        ok = !_broken && (loaded is not null || !found);
         return settings;
     }
 
@@ -106,6 +114,7 @@ public sealed class SettingsStore(string path)
 
     private void BackupBroken()
     {
+        _broken = true;
         try { File.Copy(_path, _path + ".broken", overwrite: true); }
         catch (IOException) { } catch (UnauthorizedAccessException) { }
     }

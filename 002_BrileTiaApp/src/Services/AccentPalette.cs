@@ -27,7 +27,7 @@ public static class AccentPalette
     {
         ModeId.Gaming     => Color.FromRgb(0xFF, 0x00, 0x3D),  //#FF003D blood red
         ModeId.Streaming  => Color.FromRgb(0xA2, 0x00, 0xFF),  //#A200FF indigo
-        ModeId.Working    => Color.FromRgb(0x00, 0xFF, 0x66),  //#00FF66 rave green
+        ModeId.Work    => Color.FromRgb(0x00, 0xFF, 0x66),  //#00FF66 rave green
         ModeId.Eco        => Color.FromRgb(0x00, 0x7B, 0xFF),  //#007BFF electric blue
         _                 => Color.FromRgb(0xE4, 0xE4, 0xE4),  //#E4E4E4 off
     };
@@ -40,7 +40,7 @@ public static class AccentPalette
     {
         ModeId.Gaming     => 1.0,   //blood red
         ModeId.Streaming  => 0.85,  //indigo
-        ModeId.Working    => 0.7,   //rave green
+        ModeId.Work    => 0.7,   //rave green
         ModeId.Eco        => 0.55,  //electric blue
         _                 => 0.45,  //off
     };
@@ -50,7 +50,7 @@ public static class AccentPalette
     {
         ModeId.Gaming    => "game",
         ModeId.Streaming => "stream",
-        ModeId.Working   => "work",
+        ModeId.Work   => "work",
         ModeId.Eco       => "eco",
         _                => "off",
     };
@@ -111,7 +111,7 @@ public static class AccentPalette
         };
         // Off ignores character for the row, band and wash and uses fixed values, so its
         // grey-white never tints the band.
-        bool quiet = mode == ModeId.Off;   // nothing driven
+        bool quiet = mode == ModeId.Normal;   // nothing driven
 
         // The alphas grow with character. At character 1 AccentSoft is 36 and AccentMid is 104,
         // and at 0.45 they are 25 and 69.

@@ -7,7 +7,6 @@ using BrileTia.Core.Engine;
 using BrileTia.Core.Games;
 using BrileTia.Core.Metrics;
 using BrileTia.Core.Modes;
-using BrileTia.Core.Platform;
 using BrileTia.Core.Processes;
 using BrileTia.Core.Settings;
 using BrileTia.Platform.Windows;
@@ -55,7 +54,7 @@ public sealed class AppHost : IDisposable
     private sealed record BoostNames(ModeId Mode, IReadOnlySet<string> Names);
 
     private readonly PlatformServices _platform;
-    private readonly ISystemCounters _counters;
+    private readonly ISystemCounters? _counters;
     private readonly SettingsStore _settingsStore;
     private readonly GameDetector _detector;
     private readonly MetricsSampler _sampler;
@@ -133,46 +132,46 @@ public sealed class AppHost : IDisposable
         // BrileTia kept the old BrileTia folder as a fallback for two releases, which
         // is sunset: carry an existing settings file and journal over once so
         // nobody's lists or crash-safety arming is lost, then leave it.
-        MigrateLegacyData(dataDir ?? Path.Combine(
+        var migrated = MigrateLegacyData(dataDir ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrileTia"), DataDir);
 
         // Platform services first - the shell supplies its own so the journal
         // can track and close windows; elevation is a one-time parent-elevation
         // offer at startup, never a per-request relaunch.
         _platform = PlatformFactory.Create(DataDir);
-        _platform.Elevation.EnsureElevated(DataDir);
-        _counters = OperatingSystem.IsWindows() ? new PdhCounters() : _platform.CreateCounters();
+        _platform.Elevation?.EnsureElevated(DataDir);
+        _counters = _platform.CreateCounters();
 
         _settingsStore = new SettingsStore(Path.Combine(DataDir, "settings.json"));
-        Log = new ActivityLog();
-        Log.DailyFilePath = Path.Combine(DataDir, "activity-log.txt");
+        Log = new ActivityLog(Path.Combine(DataDir, "activity-log.txt"));
+        if (migrated) Log.Add(ActivityLevel.Info, "act.app.migrated");
         Settings = _settingsStore.Load(out var settingsOk);
         if (!settingsOk) Log.Add(ActivityLevel.Warning, "act.settings.reset");
 
-        _sampler = new MetricsSampler(_platform, _counters, Log);
-        _detector = new GameDetector(SystemPaths.WindowsRoot(_platform.System));
-        // The library found ships to the detector's library sources - only
-        // while its switch is on, so one switch governs the whole thing.
-        _detector.FoundExes = () => Settings.ExperimentalGameDetection
-            ? Settings.FoundGames.SelectMany(g => g.Exes)
-            : null;
+        _fps = new PresentMonFps(Log);
+        _sampler = new MetricsSampler(_platform.Processes, _platform.Memory, _counters, _platform.Clock,
+            _platform.System.LogicalProcessors) { Fps = _fps };
+        // The library's found exes reach the detector through ApplyListsToDetector.
+        _detector = new GameDetector(_platform.Processes.TryGetImagePath);
+        _library = new WindowsGameLibrary();
         ApplyListsToDetector();
-        Engine = new ModeEngine(_platform, Log);
+        // The engine tracks the games Auto detects, so Auto comes first; auto mode follows its
+        // setting from the start.
+        Auto = new AutoModeController { Enabled = Settings.AutoModeEnabled };
+        Engine = new ModeEngine(_platform, new FileJournalStore(Path.Combine(DataDir, "journal.json")),
+            Log, Auto, BuildPlan);
         Comparison = new BeforeAfterComparison() { Window = TimeSpan.FromSeconds(Settings.CompareWindowSeconds),
                                                    Settle = TimeSpan.FromSeconds(Settings.CompareSettleSeconds) };
-        Auto = new AutoModeController();
         Recorder = new MetricsRecorder();
-        History = new ModeHistory(DataDir);
-        _fps = new PresentMonFps(Log);
+        History = new ModeHistory(Path.Combine(DataDir, "mode-history.json"));
 
         _cts = new CancellationTokenSource();
         _queue = [];
 
-        Engine.Failure += ex => Log.Add(ActivityLevel.Warning, "act.app.error", ex.Message);
         Engine.StateChanged += s => EngineChanged?.Invoke(s);
         // Raised only when the machine's state actually changes; called on the
         // UI thread and on the worker, both away from the engine lock.
-        Engine.ArmedChanged += armed => RecoveryAutorun.Set(armed, ExePath);
+        Engine.JournalPresenceChanged += armed => RecoveryAutorun.Set(armed, ExePath);
         Auto.GameChanged += g =>
         {
             if (g is not null)
@@ -213,7 +212,7 @@ public sealed class AppHost : IDisposable
         // The autorun is armed when a mode is active or a restore is still owed, and released
         // otherwise.
         RecoveryAutorun.Set(
-            engineState.ActiveMode != ModeId.Off || engineState.PendingRestoreCount > 0, ExePath);
+            engineState.ActiveMode != ModeId.Normal || engineState.PendingRestoreCount > 0, ExePath);
 
         _worker = new Thread(WorkerLoop)
         {
@@ -305,7 +304,7 @@ public sealed class AppHost : IDisposable
             {
                 // _final is set by RestoreAllNow. After that, automatic activations complete
                 // without doing anything, while a user activation re-opens the host and proceeds.
-                if (_final && mode != ModeId.Off)
+                if (_final && mode != ModeId.Normal)
                 {
                     if (!byUser) { tcs.TrySetResult(); return; }
                     _final = false;
@@ -318,15 +317,15 @@ public sealed class AppHost : IDisposable
                     var before = _platform.Clock.UtcNow;
                     // The timestamps before and after the engine call bracket the change. The
                     // comparison uses them to keep its "before" window clear of the switch itself.
-                    var state = mode == ModeId.Off
+                    var state = mode == ModeId.Normal
                         ? Engine.Deactivate(byUser ? "user" : "auto")
                         : Engine.Activate(mode, byUser ? "user" : "auto");
                     var after = _platform.Clock.UtcNow;
-                    if (mode != ModeId.Off && state.ActiveMode == mode)
+                    if (mode != ModeId.Normal && state.ActiveMode == mode)
                         Comparison.Start(mode, before, after, ComparisonKind.Manual,
                             Auto.CurrentGames, _fps);
-                    else if (mode == ModeId.Off && previous != ModeId.Off)
-                        Comparison.Start(mode, before, after, ComparisonKind.Restored,
+                    else if (mode == ModeId.Normal && previous != ModeId.Normal)
+                        Comparison.Start(mode, before, after, ComparisonKind.Restore,
                             Auto.CurrentGames, _fps);
                     tcs.TrySetResult();
                 }
@@ -369,9 +368,9 @@ public sealed class AppHost : IDisposable
             try
             {
                 var latest = Recorder.Latest;
-                // A null result means there is no sample yet or Off was asked for. Exceptions are
+                // A null result means there is no sample yet or Normal was asked for. Exceptions are
                 // logged and also complete as null.
-                if (latest is null || mode == ModeId.Off) { tcs.TrySetResult(null); return; }
+                if (latest is null || mode == ModeId.Normal) { tcs.TrySetResult(null); return; }
                 var procs = _platform.Processes;
                 var context = new ClassificationContext(procs.CurrentSessionId,
                     procs.CurrentProcessId, ProtectedNow, Auto.CurrentGames,
@@ -636,7 +635,7 @@ public sealed class AppHost : IDisposable
     public void NotifyForegroundChanged()
     {
         // Nothing is queued while no boost is active, since there is nothing for a tick to follow.
-        if (Engine.State.ActiveMode == ModeId.Off) return;
+        if (Engine.State.ActiveMode == ModeId.Normal) return;
         if (Interlocked.Exchange(ref _tickQueued, 1) == 1) return;
         Enqueue(() =>
         {
@@ -671,8 +670,8 @@ public sealed class AppHost : IDisposable
         Task.Run(() =>
         {
             var result = RestorePoint.Create("ZenteRa - before boosting");
-            Log.Add(result.ok ? ActivityLevel.Success : ActivityLevel.Warning,
-                "act.app.restorepoint", result.ok ? "OK" : result.message);
+            Log.Add(result.Ok ? ActivityLevel.Success : ActivityLevel.Warning,
+                "act.app.restorepoint", result.Ok ? "OK" : result.Note);
             return result;
         });
 
@@ -864,7 +863,7 @@ public sealed class AppHost : IDisposable
     private int NextInterval()
     {
         var mode = Engine.State.ActiveMode;
-        var boosted = mode != ModeId.Off;
+        var boosted = mode != ModeId.Normal;
         var inGame = Auto.CurrentGame is not null;
         // A comparison still learning, or a game on screen while the window is
         // open, samples at 1 s; anything visible or boosted at 2 s.
@@ -901,11 +900,11 @@ public sealed class AppHost : IDisposable
         var comparison = Comparison.Update(Recorder, sample.Time);
         // A comparison still learning, or a game not yet confirmed, keeps the
         // interval at 1 s.
-        _fastSampling = comparison.Phase == ComparisonPhase.Learning
+        _fastSampling = comparison.Phase == ComparisonPhase.MeasuringAfter
             || Auto.PendingGame is not null;
-        // The history is written once, on the transition into Complete, not on every sample that
-        // stays Complete.
-        if (comparison.Phase == ComparisonPhase.Complete && _lastPhase != ComparisonPhase.Complete)
+        // The history is written once, on the transition into Ready, not on every sample that
+        // stays Ready.
+        if (comparison.Phase == ComparisonPhase.Ready && _lastPhase != ComparisonPhase.Ready)
             History.Record(comparison, Auto.CurrentGame?.Name, sample.Time);
         _lastPhase = comparison.Phase;
         MetricsUpdated?.Invoke(sample, comparison);
@@ -948,9 +947,9 @@ public sealed class AppHost : IDisposable
             // A comparison starts only if the engine actually reached the target mode.
             if (state.ActiveMode == target)
                 Comparison.Start(target, candidateBefore, _platform.Clock.UtcNow,
-                    ComparisonKind.Automatic, Auto.CurrentGames, _fps);
+                    ComparisonKind.GameLaunch, Auto.CurrentGames, _fps);
         }
-        else if (action == AutoAction.Deactivate)
+        else if (action == AutoAction.DeactivateClean)
         {
             Engine.Deactivate("game-exit");
         }
@@ -967,7 +966,7 @@ public sealed class AppHost : IDisposable
         // The join is bounded at 5 s. Counters and FPS are disposed afterwards even if the worker
         // has not finished.
         _worker?.Join(TimeSpan.FromSeconds(5));
-        _counters.Dispose();
+        _counters?.Dispose();
         _fps.Dispose();
         (_platform.Memory as IDisposable)?.Dispose();
     }

@@ -252,6 +252,7 @@ internal static class Strings
         ["act.app.migrated"] = ("نقلنا إعداداتك وسجل الاسترجاع من النسخة السابقة (BrileTia)", "Moved your settings and restore journal over from the previous build (BrileTia)"),
         ["act.app.restorepoint"] = ("نقطة استعادة النظام: {0}", "System Restore point: {0}"),
         ["act.app.error"] = ("خطأ غير متوقع: {0}", "Unexpected error: {0}"),
+        ["act.settings.reset"] = ("ما قدرنا نقرأ ملف الإعدادات كامل، فرجّعنا اللي ما انقرأ للافتراضي", "The settings file could not be read in full, so defaults stand in for what was lost"),
         ["tray.show"] = ("إظهار / إخفاء الويدجت", "Show / hide the widget"),
         ["tray.boost"] = ("تشغيل / إيقاف البوست", "Boost on / off"),
         ["tray.exit"] = ("خروج (مع استرجاع كل شي)", "Exit (restores everything)"),

@@ -12,7 +12,7 @@ namespace BrileTia.App.ViewModels;
 
 public sealed class LoadoutViewModel : ObservableObject
 {
-    private static readonly ModeId[] Order = { ModeId.PerformanceMode, ModeId.Streaming, ModeId.Recording, ModeId.BatterySaver };
+    private static readonly ModeId[] Order = { ModeId.Gaming, ModeId.Streaming, ModeId.Work, ModeId.Eco };
     private readonly AppHost _host;
     private ModeId _mode;
     private ModeOptions _o = new();
@@ -22,7 +22,7 @@ public sealed class LoadoutViewModel : ObservableObject
     {
         _host = host;
         // Adding Length before the modulo keeps the index non-negative, so Prev from the first
-        // mode wraps to BatterySaver.
+        // mode wraps to Eco.
         PrevCommand = new RelayCommand(() => Show(Order[(Array.IndexOf(Order, _mode) + Order.Length - 1) % Order.Length]));
         NextCommand = new RelayCommand(() => Show(Order[(Array.IndexOf(Order, _mode) + 1) % Order.Length]));
         ResetCommand = new RelayCommand(Reset);
@@ -32,8 +32,8 @@ public sealed class LoadoutViewModel : ObservableObject
         // A language change rebuilds the perks because their group titles are read once when each
         // perk is made.
         Loc.I.LanguageChanged += () => { Rebuild(); OnPropertyChanged(string.Empty); };
-        // Off has no loadout of its own, so the page opens on PerformanceMode instead.
-        Show(mode == ModeId.Off ? ModeId.PerformanceMode : mode);
+        // Normal has no loadout of its own, so the page opens on Gaming instead.
+        Show(mode == ModeId.Normal ? ModeId.Gaming : mode);
     }
 
     public RelayCommand PrevCommand { get; }
@@ -45,12 +45,12 @@ public sealed class LoadoutViewModel : ObservableObject
     public SolidColorBrush ModeBrush => AccentPalette.Brush(AccentPalette.For(_mode));
     public string Summary => Loc.Format("lo.summary", Perks.Count(p => p.IsOn), Perks.Count);
     public string ShortSummary => Loc.Get("big." + _mode.ToString()) + " · " + Perks.Count(p => p.IsOn) + "/" + Perks.Count
-        + (_mode == ModeId.PerformanceMode ? " · MAX " + Loc.Get(_o.Max ? "pv.on" : "pv.off") : "");
+        + (_mode == ModeId.Gaming ? " · MAX " + Loc.Get(_o.Max ? "pv.on" : "pv.off") : "");
     public string Description => Loc.Get("mode." + _mode + ".desc");
     public bool IsRunning => _running == _mode;
     // True once the running mode's perks were adjusted; the change is saved at
     // once but only takes effect on the next switch or an explicit re-apply.
-    private ModeId _running = ModeId.Off;
+    private ModeId _running = ModeId.Normal;
     private bool _dirtyWhileRunning;
     public bool ShowReapply => IsRunning && _dirtyWhileRunning;
 
@@ -58,7 +58,7 @@ public sealed class LoadoutViewModel : ObservableObject
     // needs a re-apply.
     public void ListsChangedWhileRunning()
     {
-        if (_running == ModeId.Off) return;
+        if (_running == ModeId.Normal) return;
         // A running mode with no saved options falls back to catalog defaults, matching what the
         // activation would have used.
         var s = _host.Settings.Modes.TryGetValue(_running, out var o) ? o : ModeCatalog.Defaults(_running);
@@ -81,7 +81,7 @@ public sealed class LoadoutViewModel : ObservableObject
 
     public void Show(ModeId mode)
     {
-        if (mode == ModeId.Off) return;
+        if (mode == ModeId.Normal) return;
         _mode = mode;
         // Editing works on a clone so the stored settings change only through Save, never by live
         // mutation.
@@ -97,16 +97,16 @@ public sealed class LoadoutViewModel : ObservableObject
         Perks.Clear();
         var s = _host.Settings;
         var elevated = _host.IsElevated;
-        // The power toggle turns on to Eco only when the mode's default is Eco; every other
-        // default, Slider included, turns on as Performance.
-        var defaultPower = ModeCatalog.Defaults(_mode).Power == PowerTarget.Eco
-            ? PowerTarget.Eco : PowerTarget.Performance;
-        if (_mode == ModeId.PerformanceMode)
+        // The power toggle turns on to Efficiency only when the mode's default is Efficiency; every
+        // other default, BestPerformanceMode included, turns on as Performance.
+        var defaultPower = ModeCatalog.Defaults(_mode).Power == PowerTarget.Efficiency
+            ? PowerTarget.Efficiency : PowerTarget.Performance;
+        if (_mode == ModeId.Gaming)
             Perks.Add(Simple("max", "PkMax", () => _o.Max, v => _o.Max = v, "pg.game"));
 
-        // In PerformanceMode the MAX perk already opens the game group, so priority carries no
+        // In Gaming the MAX perk already opens the game group, so priority carries no
         // group title there.
-        Perks.Add(new PerkViewModel(this, "priority", "PkPrio", _mode == ModeId.PerformanceMode ? null : "pg.game",
+        Perks.Add(new PerkViewModel(this, "priority", "PkPrio", _mode == ModeId.Gaming ? null : "pg.game",
             () => _o.GamePriority is not null,
             on => _o.GamePriority = on ? (ModeCatalog.Defaults(_mode).GamePriority ?? ProcessPriority.High) : null,
             () => _o.GamePriority is { } p ? Loc.Get("pv." + p) : Loc.Get("pv.off"),
@@ -134,13 +134,13 @@ public sealed class LoadoutViewModel : ObservableObject
         Perks.Add(Simple("restorefg", "PkFront", () => _o.RestoreForegroundApp, v => _o.RestoreForegroundApp = v));
         Perks.Add(Simple("boostfg", "PkPrio", () => _o.BoostForeground, v => _o.BoostForeground = v));
         Perks.Add(new PerkViewModel(this, "power", "PkCpu", "pg.sys",
-            () => _o.Power != PowerTarget.Off,
-            on => _o.Power = on ? defaultPower : PowerTarget.Off,
+            () => _o.Power != PowerTarget.Unchanged,
+            on => _o.Power = on ? defaultPower : PowerTarget.Unchanged,
             () => _o.Power switch
             {
-                PowerTarget.Off => Loc.Get("pv.off"),
-                PowerTarget.Eco => Loc.Get("pv.eco"),
-                PowerTarget.Slider => Loc.Get("pv.slider"),
+                PowerTarget.Unchanged => Loc.Get("pv.off"),
+                PowerTarget.Efficiency => Loc.Get("pv.eco"),
+                PowerTarget.BestPerformanceMode => Loc.Get("pv.slider"),
                 _ => Loc.Get("pv.perf"),
             }));
         Perks.Add(Simple("gamemode", "PkPad", () => _o.EnsureWindowsGameMode, v => _o.EnsureWindowsGameMode = v));

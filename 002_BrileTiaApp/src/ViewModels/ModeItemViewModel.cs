@@ -47,7 +47,7 @@ public sealed class ModeItemViewModel : ObservableObject
     public void UpdateTag(ModeResult? last, bool onBattery)
     {
         // On battery the battery tile always shows the battery tag, ahead of any measured result.
-        if (Id == ModeId.BatterySaver && onBattery) { Tag = Loc.Get("tag.battery"); return; }
+        if (Id == ModeId.Eco && onBattery) { Tag = Loc.Get("tag.battery"); return; }
         // An FPS change under 1 either way is not shown; the background CPU comparison is used
         // instead, or no tag.
         if (last?.FpsDelta is { } fd && Math.Abs(fd) >= 1) { Tag = Loc.Format("tag.lastfps", Signed(fd)); return; }

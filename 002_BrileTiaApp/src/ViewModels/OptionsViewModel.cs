@@ -32,7 +32,7 @@ public sealed class OptionsViewModel : ObservableObject
         RestorePointCommand = new AsyncRelayCommand(async () =>
         {
             StatusKey = "…";
-            var (ok, _, _) = await _host.CreateRestorePointAsync();
+            var (ok, _) = await _host.CreateRestorePointAsync();
             StatusKey = ok ? "msg.restorepoint.ok" : "msg.restorepoint.fail";
         });
         DataFolderCommand = new RelayCommand(host.OpenDataFolder);

@@ -11,7 +11,7 @@ namespace BrileTia.App.ViewModels;
 /// <summary>What switching to a mode will actually do, in simple words.</summary>
 public sealed class PreviewViewModel : ObservableObject
 {
-    private ModeId _mode = ModeId.Meeting;
+    private ModeId _mode = ModeId.Gaming;
     private ImpactEstimate? _e;
     private ModeResult? _last;
     private bool _running;
@@ -65,14 +65,14 @@ public sealed class PreviewViewModel : ObservableObject
 
     public string PowerText => _e?.Power switch
     {
-        PowerTarget.MaxPerformance or PowerTarget.HighPerformance => Loc.Get("pv.power.perf"),
-        PowerTarget.PowerSaver => Loc.Get("pv.power.eco"),
+        PowerTarget.Performance or PowerTarget.HighPerformance => Loc.Get("pv.power.perf"),
+        PowerTarget.Efficiency => Loc.Get("pv.power.eco"),
         _ => Loc.Get("pv.unchanged"),
     };
 
     /// <summary>True when the app in front is boosted rather than the game itself.</summary>
     private bool FrontApp => _e is { BoostForeground: true, GamePriority: null }
-                             || (_e is null && _mode == ModeId.FocusWork);
+                             || (_e is null && _mode == ModeId.Work);
 
     public string PriorityTitle => Loc.Get(FrontApp ? "pv.prio.front" : "pv.prio.game");
     public string PriorityText

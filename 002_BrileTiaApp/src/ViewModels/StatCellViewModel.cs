@@ -32,7 +32,7 @@ public sealed class StatCellViewModel : ObservableObject
     /// Bar is forced into 0..100, and NaN or infinity becomes 0, so the bar never overflows or
     /// vanishes. The delta itself is not clamped.
     /// </summary>
-    public void Set(string label, string value, string unit, double? delta, bool lowerIsBetter, double bar = 0)
+    public void Set(string label, string value, string unit, double? delta = null, bool lowerIsBetter = false, double bar = 0)
     {
         Label = label;
         Value = value;
@@ -51,7 +51,7 @@ public sealed class StatCellViewModel : ObservableObject
             // The left-to-right mark keeps the GB figure in order inside right-to-left text.
             DeltaText = $"{(up ? "↑ " : "↓ ")}{(gb ? "\u200E" : "")}" +
                         Math.Abs(d).ToString(gb ? "0.0" : "0", CultureInfo.InvariantCulture) +
-                        (unit == "%" ? " " + ModeItemViewModel.PointWord(d) : gb ? " GB" : "") +
+                        (unit == "%" ? " " + ModeItemViewModel.PointWord(d, 0) : gb ? " GB" : "") +
                         " " + Loc.Get("cell.vs");
             HasDelta = true;
         }

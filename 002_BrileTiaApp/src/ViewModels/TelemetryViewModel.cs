@@ -98,16 +98,16 @@ public sealed partial class TelemetryViewModel : ObservableObject
         : Loc.Get(_fpsAvailable ? "t.waitgame" : "t.nofps");
     public string FpsHintTip => Loc.Get("t.nofps.tip");
 
-    public bool IsMeasuring => _cmp.Phase == ComparisonPhase.Measuring;
+    public bool IsMeasuring => _cmp.Phase == ComparisonPhase.MeasuringAfter;
     public ComparisonResult Current => _cmp;
     public MetricSample? Latest { get; private set; }
     public bool HasComparison => Comparison.Count > 0;
     public double ComparisonProgress => _cmp.Progress * 100d;
     public string ComparisonStatus => _cmp.Phase switch
     {
-        ComparisonPhase.Measuring => Loc.Format("cmp.measuring", (int)Math.Round(_cmp.Progress * 100d)),
+        ComparisonPhase.MeasuringAfter => Loc.Format("cmp.measuring", (int)Math.Round(_cmp.Progress * 100d)),
         ComparisonPhase.Ready     => Loc.Format("cmp.ready", Loc.Get("big." + _cmp.Mode)),
-        ComparisonPhase.NoData    => Loc.Get("cmp.nodata"),
+        ComparisonPhase.NotEnoughData => Loc.Get("cmp.nodata"),
         _                         => Loc.Get("cmp.idle"),
     };
 
@@ -272,7 +272,7 @@ public sealed class ComparisonRowViewModel : ObservableObject
     public int Verdict => _d.Verdict;
     public string DeltaText => _d.Unit switch
     {
-        "%"  => ModeItemViewModel.Signed(_d.Delta, "0.#") + " " + ModeItemViewModel.PointWord(_d.Delta),
+        "%"  => ModeItemViewModel.Signed(_d.Delta, "0.#") + " " + ModeItemViewModel.PointWord(_d.Delta, 1),
         "GB" => ModeItemViewModel.Signed(_d.Delta, "0.0", " GB"),
         _    => ModeItemViewModel.Signed(_d.Delta, "0"),
     };

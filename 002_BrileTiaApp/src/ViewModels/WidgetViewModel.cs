@@ -31,8 +31,8 @@ public sealed class WidgetViewModel : ObservableObject
     private readonly DispatcherTimer _previewTimer;
     private readonly DispatcherTimer _resultTimer;
 
-    private ModeId _active = ModeId.None;
-    private ModeId _selected = ModeId.Intense;
+    private ModeId _active = ModeId.Normal;
+    private ModeId _selected = ModeId.Gaming;
     private ModeId? _applying;
     private ModeId _autoTarget;
     private bool _autoEnabled;
@@ -154,7 +154,7 @@ public sealed class WidgetViewModel : ObservableObject
         {
             Apps.Reload();
             // Falls back to the engine's own state when no engine change has been seen yet.
-            Scan.Update(sample, _state ?? _host.Engine.State, forced: true);
+            Scan.Update(sample, _state ?? _host.Engine.State, listVisible: true);
         }
         if (pane == PaneView.Setup) Setup.Refresh();
         if (pane == PaneView.Live) UpdateCells(sample);
@@ -223,8 +223,8 @@ public sealed class WidgetViewModel : ObservableObject
     private void TogglePower()
     {
         if (_busy) return;
-        var target = IsOn ? ModeId.None : _selected;
-        _applying = target == ModeId.None ? _active : target;
+        var target = IsOn ? ModeId.Normal : _selected;
+        _applying = target == ModeId.Normal ? _active : target;
         _host.ActivateAsync(target, true);
     }
 
@@ -238,7 +238,7 @@ public sealed class WidgetViewModel : ObservableObject
     {
         // Selecting a mode cancels any hover preview first, so the Impact leaf returns to the
         // armed mode.
-        if (mode == ModeId.None || _busy) return;
+        if (mode == ModeId.Normal || _busy) return;
         DropPreview();
         Arm(mode);
         // Selecting the mode that is already running only arms it and starts nothing.
@@ -360,7 +360,7 @@ public sealed class WidgetViewModel : ObservableObject
         _since = state.ActivatedAt;
         // A mode started elsewhere, such as by auto-mode, becomes the armed one too, so the
         // surface names what is running.
-        if (_active != ModeId.None && _active != _selected) Arm(_active);
+        if (_active != ModeId.Normal && _active != _selected) Arm(_active);
         foreach (var item in Modes) item.IsActive = item.Id == _active;
 
         if (modeChanged && Loadout.Mode != ShownMode) Loadout.Show(ShownMode);
@@ -412,7 +412,7 @@ public sealed class WidgetViewModel : ObservableObject
     public void OnMetrics(MetricSample sample, ComparisonResult cmp)
     {
         var pane = Pane;
-        Telemetry.Update(sample, cmp, collectApps: pane == PaneView.Telemetry && !_compact);
+        Telemetry.Update(sample, cmp, rowsVisible: pane == PaneView.Telemetry && !_compact);
         UpdateUptime();
 
         var state = _host.Engine.State;
@@ -425,15 +425,15 @@ public sealed class WidgetViewModel : ObservableObject
         }
 
         Scan.Update(sample, _state ?? state,
-            forced: pane == PaneView.Scan && Apps.IsRunningTab && !_compact);
+            listVisible: pane == PaneView.Scan && Apps.IsRunningTab && !_compact);
 
         // A comparison counts as new only when a different object arrives, so the same result
         // repeated each sample is handled once.
         if (!ReferenceEquals(cmp, _lastCmp))
         {
-            // Only the step into Stable counts, so a result is not shown again on every sample
+            // Only the step into Ready counts, so a result is not shown again on every sample
             // after it settles.
-            var justFinished = cmp.Phase == ComparisonPhase.Stable && _lastCmp.Phase != ComparisonPhase.Stable;
+            var justFinished = cmp.Phase == ComparisonPhase.Ready && _lastCmp.Phase != ComparisonPhase.Ready;
             _lastCmp = cmp;
             // A comparison that just finished for the running mode shows its result for a while.
             if (justFinished && IsOn && cmp.Mode == _active && cmp.Deltas.Count > 0)
@@ -442,7 +442,7 @@ public sealed class WidgetViewModel : ObservableObject
                 _resultTimer.Stop();
                 _resultTimer.Start();
             }
-            if (cmp.Phase == ComparisonPhase.Stable) RefreshTags();
+            if (cmp.Phase == ComparisonPhase.Ready) RefreshTags();
         }
 
         // The mode tags depend on the power source, which is checked every few samples.
@@ -483,7 +483,7 @@ public sealed class WidgetViewModel : ObservableObject
             var row = Telemetry.Comparison.FirstOrDefault(t => t.Id == id);
             // A delta is shown only once the comparison has settled; while it is measuring the
             // cell has no delta.
-            return row is not null && Telemetry.Current.Phase == ComparisonPhase.Stable ? row.Delta : null;
+            return row is not null && Telemetry.Current.Phase == ComparisonPhase.Ready ? row.Delta : null;
         }
         // The mini cells feed both the compact face and the Live leaf.
         if (Active() || _compact)
@@ -496,18 +496,18 @@ public sealed class WidgetViewModel : ObservableObject
 
         if (!Active()) return;
         // Each mode shows the readings it acts on; game modes fall through to frame-rate cells.
-        if (_active == ModeId.EcoSailing)
+        if (_active == ModeId.Eco)
         {
             Cells[0].Set(Loc.Get("cell.cpu"), P0(s.CpuPercent), "%");
-            Cells[1].Set(Loc.Get("cell.bgcpu"), P0(s.BackgroundCpuPercent), "%", Delta(MetricId.BackgroundCpu), goodDown: true);
-            Cells[2].Set(Loc.Get("cell.ram"), TelemetryViewModel.Gb(s.RamUsedBytes), "GB", Delta(MetricId.RamUsedBytes), goodDown: true);
+            Cells[1].Set(Loc.Get("cell.bgcpu"), P0(s.BackgroundCpuPercent), "%", Delta(MetricId.BackgroundCpu), lowerIsBetter: true);
+            Cells[2].Set(Loc.Get("cell.ram"), TelemetryViewModel.Gb(s.RamUsedBytes), "GB", Delta(MetricId.RamUsed), lowerIsBetter: true);
             return;
         }
 
-        if (_active == ModeId.CalmWaters)
+        if (_active == ModeId.Work)
         {
-            Cells[0].Set(Loc.Get("cell.cpu"), P0(s.CpuPercent), "%", Delta(MetricId.CpuPercent), goodDown: true);
-            Cells[1].Set(Loc.Get("cell.bgcpu"), P0(s.BackgroundCpuPercent), "%", Delta(MetricId.BackgroundCpu), goodDown: true);
+            Cells[0].Set(Loc.Get("cell.cpu"), P0(s.CpuPercent), "%", Delta(MetricId.Cpu), lowerIsBetter: true);
+            Cells[1].Set(Loc.Get("cell.bgcpu"), P0(s.BackgroundCpuPercent), "%", Delta(MetricId.BackgroundCpu), lowerIsBetter: true);
             Cells[2].Set(Loc.Get("cell.calmed"), (_state?.Summary.AppsThrottled ?? 0).ToString(CultureInfo.InvariantCulture), "");
             return;
         }
@@ -515,9 +515,9 @@ public sealed class WidgetViewModel : ObservableObject
         // Without a frame-rate reading the cell shows a dash instead of zero.
         Cells[0].Set("FPS", s.Fps?.ToString("0", CultureInfo.InvariantCulture) ?? "—", "", Delta(MetricId.Fps));
         Cells[1].Set(Loc.Get("cell.low"), s.FpsOnePercentLow?.ToString("0", CultureInfo.InvariantCulture) ?? "—", "",
-            Delta(MetricId.Fps1PercentLow));
+            Delta(MetricId.FpsOnePercentLow));
         Cells[2].Set(Loc.Get("cell.bgcpu"), P0(s.BackgroundCpuPercent), "%", Delta(MetricId.BackgroundCpu),
-            goodDown: true);
+            lowerIsBetter: true);
     }
 
     private void RefreshAccent()
@@ -525,7 +525,7 @@ public sealed class WidgetViewModel : ObservableObject
         // While busy the accent takes the colour of the mode being applied, or of the running one
         // if none is known.
         var mode = _busy ? _applying ?? _active : _active;
-        var state = _busy ? AccentState.Busy : (HasPending ? AccentState.Problem : AccentState.Normal);
+        var state = _busy ? AccentState.Applying : (HasPending ? AccentState.Problem : AccentState.Stable);
         // Without a running WPF application there are no resources to apply the palette to, so the
         // stored state is not updated either.
         if (Application.Current is null) return;
@@ -594,8 +594,8 @@ public sealed class WidgetViewModel : ObservableObject
     private string PriorityText()
     {
         var options = _host.Settings.OptionsFor(_active);
-        // The maximum option forces real-time priority whatever game priority is set.
-        var priority = options.Max ? ProcessPriority.RealTime : options.GamePriority;
+        // The maximum option forces High priority whatever game priority is set.
+        var priority = options.Max ? ProcessPriority.High : options.GamePriority;
         return priority is { } p ? Loc.Format("w.micro.prio", Loc.Get("pv." + p)) : Loc.Get("w.micro.noprio");
     }
 
@@ -639,8 +639,8 @@ public sealed class WidgetViewModel : ObservableObject
         _host = host;
         var settings = host.Settings;
 
-        // A stored None means no choice yet, so the default mode is armed.
-        _selected = settings.SelectedMode == ModeId.None ? ModeId.Intense : settings.SelectedMode;
+        // A stored Normal means no choice yet, so the default mode is armed.
+        _selected = settings.SelectedMode == ModeId.Normal ? ModeId.Gaming : settings.SelectedMode;
         _autoTarget = settings.AutoModeTarget;
         _autoEnabled = settings.AutoModeEnabled;
         _compact = settings.WidgetCompact;
@@ -673,7 +673,7 @@ public sealed class WidgetViewModel : ObservableObject
         {
             UpdateCollect();
             var sample = Telemetry.Latest;
-            if (sample is not null && Apps.IsRunningTab) Scan.Update(sample, _state ?? _host.Engine.State, forced: true);
+            if (sample is not null && Apps.IsRunningTab) Scan.Update(sample, _state ?? _host.Engine.State, listVisible: true);
             TabChanged?.Invoke();
         };
 
@@ -700,7 +700,7 @@ public sealed class WidgetViewModel : ObservableObject
         var position = 1;
         // Plate positions start at 1 and follow catalogue order; they are the indexes
         // SelectModeByIndex looks up.
-        foreach (var mode in ModeCatalog.All.Where(m => m != ModeId.None))
+        foreach (var mode in ModeCatalog.All.Where(m => m != ModeId.Normal))
         {
             Modes.Add(new ModeItemViewModel(mode, position++, SelectMode) { IsArmed = mode == _selected });
         }
@@ -710,7 +710,7 @@ public sealed class WidgetViewModel : ObservableObject
         Mini = [new(), new(), new(), new()];
 
         PowerCommand = new RelayCommand(TogglePower);
-        RestoreAllCommand = new RelayCommand(() => _ = _host.ActivateAsync(ModeId.None, restoreEvenIfAlreadyOff: true));
+        RestoreAllCommand = new RelayCommand(() => _ = _host.ActivateAsync(ModeId.Normal, byUser: true));
         RetryCommand = new RelayCommand(() => _ = _host.RetryRestoreAsync());
         ToggleCompactCommand = new RelayCommand(() => Compact = !Compact);
         ToggleLockCommand = new RelayCommand(() => Locked = !Locked);
@@ -752,7 +752,7 @@ public sealed class WidgetViewModel : ObservableObject
     /// <summary>Raised when the leaf or the shown content changes, so the window can resize to fit.</summary>
     public event Action? LayoutChanged;
 
-    public bool IsOn => _active != ModeId.None;
+    public bool IsOn => _active != ModeId.Normal;
     public bool IsOff => !IsOn;
     public ModeId ActiveMode => _active;
     public ModeId SelectedMode => _selected;
@@ -760,7 +760,7 @@ public sealed class WidgetViewModel : ObservableObject
     /// <summary>The mode the surface names: the active one while something is on, the chosen one while it is off.</summary>
     public ModeId ShownMode => IsOn ? _active : _selected;
     /// <summary>
-    /// Throws if the shown mode has no plate; the plates hold every catalogue mode except None.
+    /// Throws if the shown mode has no plate; the plates hold every catalogue mode except Normal.
     /// </summary>
     public ModeItemViewModel ShownItem => Modes.First(m => m.Id == ShownMode);
     public string ShownName => Loc.Get("big." + ShownMode);
@@ -904,9 +904,9 @@ public sealed class WidgetViewModel : ObservableObject
         {
             var cmp = Telemetry.Current;
             // Progress runs 0 to 1 and is shown as a percentage: 0.426 reads 43.
-            if (cmp.Phase == ComparisonPhase.Measuring)
+            if (cmp.Phase == ComparisonPhase.MeasuringAfter)
                 return Loc.Format("sum.cmp.measuring", (int)Math.Round(cmp.Progress * 100));
-            if (cmp.Phase == ComparisonPhase.Stable && cmp.Deltas.Count > 0)
+            if (cmp.Phase == ComparisonPhase.Ready && cmp.Deltas.Count > 0)
                 return string.Join(" · ", Telemetry.Comparison.Take(2).Select(r => r.Label.ToUpperInvariant() + " " + r.DeltaText));
 
             var last = _host.History.Last(ShownMode);
