@@ -26,17 +26,21 @@ public sealed class SingleInstance : IDisposable
     /// </summary>
     public static SingleInstance? Claim(bool wantQuit, bool wantRestore, out int code)
     {
-        var mutex = new Mutex(false, Prefix);
-        bool owned;
-        try { owned = mutex.WaitOne(0); }
+        Mutex? mutex;
+        // An instance running elevated holds a mutex an unelevated process may not even open; it is
+        // taken all the same.
+        try { mutex = new Mutex(false, Prefix); }
+        catch (UnauthorizedAccessException) { mutex = null; }
+        bool owned = false;
+        try { owned = mutex?.WaitOne(0) == true; }
         // The last owner died without releasing it; the instance is free and now ours.
         catch (AbandonedMutexException) { owned = true; }
         if (owned)
         {
             code = 0;
-            return new SingleInstance(mutex);
+            return new SingleInstance(mutex!);
         }
-        mutex.Dispose();
+        mutex?.Dispose();
         code = Signal(wantQuit ? "Quit" : wantRestore ? "Restore" : "Show", waitForLeaving: wantQuit);
         return null;
     }
