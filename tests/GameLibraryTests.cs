@@ -85,8 +85,9 @@ public sealed class GameLibraryTests : IDisposable
         foreach (var root in GameLibraryParsing.GamingRoots(File.ReadAllBytes(Path.Combine(_root, ".GamingRoot"))))
             foreach (var dir in Directory.GetDirectories(Path.Combine(_root, root)))
             {
-                var (name, declared) = GameLibraryParsing.XboxConfig(File.ReadAllText(Path.Combine(dir, "Content", "MicrosoftGame.config")));
-                found.Add(new(name, "Xbox", dir, GameLibraryParsing.CombineExecutables(declared, Pick(dir))));
+                var content = Path.Combine(dir, "Content");
+                var (name, declared) = GameLibraryParsing.XboxConfig(File.ReadAllText(Path.Combine(content, "MicrosoftGame.config")));
+                found.Add(new(name, "Xbox", dir, GameLibraryParsing.CombineExecutables(declared, Pick(content))));
             }
         foreach (var (key, name, publisher, dir) in new[] { ("1207664643_is1", "The Witcher 3", "GOG.com", witcher), ("Steam App 620", "Portal 2", "Valve", Path.Combine(steam, "steamapps", "common", "Portal 2")) })
             if (GameLibraryParsing.ClassifyUninstallEntry(key, name, publisher, dir, false) is { } source && GameLibraryParsing.IsPlausibleGameFolder(dir))

@@ -26,7 +26,7 @@ public sealed class Rig : IDisposable
     public GameDetector Detector { get; }
     public string DataDir { get; } = Directory.CreateTempSubdirectory("briletia-").FullName;
     public string JournalPath => Path.Combine(DataDir, "journal.json");
-    public string HistoryPath => Path.Combine(DataDir, "history.json");
+    public string HistoryPath => Path.Combine(DataDir, "mode-history.json");
     public ModeEngine Engine { get; private set; }
     public StubFpsSource Fps { get; }
     public MetricsSampler Sampler { get; }

@@ -11,17 +11,20 @@ public sealed class SettingsTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private AppSettings Load(string json)
+    private AppSettings Load(string json, bool ok = true)
     {
         File.WriteAllText(SettingsPath, json);
-        return new SettingsStore(SettingsPath).Load();
+        var settings = new SettingsStore(SettingsPath).Load(out var loadedOk);
+        Assert.Equal(ok, loadedOk);
+        return settings;
     }
 
     [Fact]
     public void Settings_are_saved_and_loaded_with_their_lists_mode_options_and_found_games()
     {
         var store = new SettingsStore(SettingsPath);
-        var settings = store.Load();
+        var settings = store.Load(out var ok);
+        Assert.True(ok);
         settings.UserGames = ["mygame.exe"];
         settings.FreezeList = ["slack.exe"];
         settings.AutoModeTarget = ModeId.Streaming;
@@ -32,7 +35,8 @@ public sealed class SettingsTests : IDisposable
         settings.Normalize();
         store.Save(settings);
 
-        var loaded = new SettingsStore(SettingsPath).Load();
+        var loaded = new SettingsStore(SettingsPath).Load(out ok);
+        Assert.True(ok);
         Assert.Equal(["mygame.exe"], loaded.UserGames);
         Assert.Equal(["slack.exe"], loaded.FreezeList);
         Assert.Equal((ModeId.Streaming, WidgetLayer.OnTop), (loaded.AutoModeTarget, loaded.WidgetLayer));
@@ -46,12 +50,12 @@ public sealed class SettingsTests : IDisposable
     [Fact]
     public void A_broken_file_gives_defaults_a_bad_entry_only_its_own_default_and_the_file_is_kept_aside()
     {
-        var broken = Load("{ \"UserGames\": [\"a.exe\"");
+        var broken = Load("{ \"UserGames\": [\"a.exe\"", ok: false);
         Assert.Empty(broken.UserGames);
         Assert.Equal(ModeId.Gaming, broken.AutoModeTarget);
         Assert.Equal("{ \"UserGames\": [\"a.exe\"", File.ReadAllText(SettingsPath + ".broken"));
 
-        var oneBad = Load("""{ "UserGames": ["a.exe"], "CompareWindowSeconds": "ten", "Modes": { "Gaming": { "Max": true }, "Work": { "Power": "Turbo" } } }""");
+        var oneBad = Load("""{ "UserGames": ["a.exe"], "CompareWindowSeconds": "ten", "Modes": { "Gaming": { "Max": true }, "Work": { "Power": "Turbo" } } }""", ok: false);
         Assert.Equal(["a.exe"], oneBad.UserGames);
         Assert.Equal(10, oneBad.CompareWindowSeconds);
         Assert.True(oneBad.OptionsFor(ModeId.Gaming).Max);
@@ -97,6 +101,6 @@ public sealed class SettingsTests : IDisposable
         Assert.False(s.OptionsFor(ModeId.Work).BoostForeground);
         Assert.DoesNotContain(ModeIdJsonConverter.LegacyCompetitiveKey, s.Modes.Keys);
 
-        Assert.Equal(ModeId.Gaming, Load("""{ "AutoModeTarget": 7 }""").AutoModeTarget);
+        Assert.Equal(ModeId.Gaming, Load("""{ "AutoModeTarget": 7 }""", ok: false).AutoModeTarget);
     }
 }
