@@ -86,4 +86,19 @@ public class BoostRestoreTests
         Assert.False(File.Exists(rig.JournalPath));
         Assert.False(next.RecoverIfNeeded());
     }
+
+    [Fact]
+    public void Eco_switches_to_a_temporary_plan_with_turbo_off_and_a_game_mode_folds_efficiency_to_performance()
+    {
+        using var rig = new Rig();
+        rig.Engine.Activate(ModeId.Eco, "user");
+        Assert.Equal(PowerGuids.BrileTiaEfficiency, rig.M.Power.Active);
+        Assert.Equal((0u, (uint?)0u), rig.M.Power.ValueOf(PowerGuids.BrileTiaEfficiency, PowerGuids.SubProcessor, PowerGuids.ProcessorBoostMode));
+
+        rig.Settings.OptionsFor(ModeId.Gaming).Power = PowerTarget.Efficiency;
+        var state = rig.Engine.Activate(ModeId.Gaming, "user");
+        Assert.Equal(PowerGuids.BrileTiaPerformance, rig.M.Power.Active);
+        Assert.Contains("note.power.gpusafe", state.Notes);
+        Assert.DoesNotContain(rig.M.Power.GetSchemes(), s => s.Id == PowerGuids.BrileTiaEfficiency);
+    }
 }

@@ -115,11 +115,10 @@ public static class ModePlanner
             else notes.Add("note.services.needadmin");
         }
 
-        // This fold runs for every non-Normal mode, so Eco's Efficiency target becomes Performance
-        // here and never reaches the power tweak.
         var power = o.Power;
-        // Capped power targets starve a GPU-bound load of CPU time: fold them to Performance.
-        if (power is PowerTarget.Efficiency or PowerTarget.PowerSaver)
+        // Capped power targets starve a GPU-bound load of CPU time: a game mode folds them to
+        // Performance, while Eco's Efficiency target reaches the power tweak.
+        if (ModeCatalog.IsGameMode(mode) && power is PowerTarget.Efficiency or PowerTarget.PowerSaver)
         {
             power = PowerTarget.Performance;
             notes.Add("note.power.gpusafe");
