@@ -129,7 +129,10 @@ public sealed class WindowsGameLibrary : IGameLibrary
                         found.Add(new InstalledGame(displayName, source, folder, Pick(folder)));
                 }
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException) { }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+            {
+                _cutShort = true;
+            }
         }
     }
 

@@ -40,9 +40,9 @@ public sealed class WindowsMemoryManager : IMemoryManager
     public long? GetFreeAndZeroBytes()
     {
         if (!EnsurePrivilege()) return null;
-        // SYSTEM_MEMORY_LIST_INFORMATION: 24 ULONG_PTR page counts, ZeroPageCount and
+        // SYSTEM_MEMORY_LIST_INFORMATION: 22 ULONG_PTR page counts, ZeroPageCount and
         // FreePageCount first.
-        int size = 24 * nint.Size;
+        int size = 22 * nint.Size;
         nint buffer = Marshal.AllocHGlobal(size);
         try
         {

@@ -61,7 +61,7 @@ internal static class Strings
         ["sec.loadout"] = ("تجهيزات · {0}", "LOADOUT · {0}"),
         ["t.bgcpu"] = ("الخلفية", "BG CPU"),
         ["t.nofps"] = ("FPS: حط PresentMon جنب البرنامج", "FPS: ADD PRESENTMON"),
-        ["t.nofps.tip"] = ("لقياس الـFPS: نزّل PresentMon (مجاني، MIT) وحطه في مجلد البرنامج جنب BrileTiaBoost.exe (أو في مجلد tools داخله) — يقيس عبر ETW بدون أي حقن في اللعبة، ويحتاج صلاحيات مدير.", "To measure FPS: put PresentMon (free, MIT) next to BrileTiaBoost.exe or in a tools folder — it measures through ETW with no injection into the game (needs administrator rights)."),
+        ["t.nofps.tip"] = ("لقياس الـFPS: نزّل PresentMon (مجاني، MIT) وحطه في مجلد البرنامج جنب ZenteRa.exe (أو في مجلد tools داخله) — يقيس عبر ETW بدون أي حقن في اللعبة، ويحتاج صلاحيات مدير.", "To measure FPS: put PresentMon (free, MIT) next to ZenteRa.exe or in a tools folder — it measures through ETW with no injection into the game (needs administrator rights)."),
         ["t.waitgame"] = ("FPS يظهر لما تشتغل لعبة", "FPS SHOWS WHEN A GAME RUNS"),
         ["mon.cpu"] = ("المعالج", "CPU"),
         ["mon.gpu"] = ("الكرت", "GPU"),
