@@ -26,8 +26,8 @@ public sealed class ActivityLog : IActivityLog
         if (_filePath is not null)
         {
             // Failure to create the folder or rotate the file is swallowed, so logging degrades to
-            // memory only and construction never throws.
-            try { Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!); RotateIfLarge(_filePath); }
+            // memory only and construction never throws. A bare file name has no folder to create.
+            try { if (Path.GetDirectoryName(_filePath) is { Length: > 0 } dir) Directory.CreateDirectory(dir); RotateIfLarge(_filePath); }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
         }

@@ -245,16 +245,15 @@ public sealed class AppSettings
             if (o.GamePriority is { } pr && !Enum.IsDefined(pr))
                 o.GamePriority = null;
 
-            // Both best-performance targets always become Performance. Because this runs first,
-            // the version check below never finds BestPerformanceMode.
+            // Version-1 files reset BestPerformanceMode to the mode's
+            // own default. This runs first, before the mapping below turns it into Performance.
+            if (Version < 2 && o.Power == PowerTarget.BestPerformanceMode)
+                o.Power = ModeCatalog.Defaults(id).Power;
+
+            // Both best-performance targets otherwise become Performance.
             if (o.Power is PowerTarget.BestPerformanceMode
                 or PowerTarget.BestPerformanceModeIfAvailable)
                 o.Power = PowerTarget.Performance;
-
-            // Version-1 files reset BestPerformanceMode to the mode's
-            // own default.
-            if (Version < 2 && o.Power == PowerTarget.BestPerformanceMode)
-                o.Power = ModeCatalog.Defaults(id).Power;
         }
 
         // The version is set only after the check above has read the old file version.

@@ -190,8 +190,8 @@ public sealed class PowerPlanTweak : ITweak
                 if (!power.SetActiveScheme(target)) failed.Add("scheme");
             }
 
-            // Only delete schemes we created
-            if (state.CreatedScheme && PowerGuids.BrileTiaPlans.Contains(applied) && power.GetActiveScheme() != applied && schemes.Any(s => s.Id == applied))
+            // Only delete schemes we created, under the fixed id or the one Windows returned
+            if (state.CreatedScheme && power.GetActiveScheme() != applied && schemes.Any(s => s.Id == applied))
             {
                 if (!power.DeleteScheme(applied)) failed.Add("delete");
             }

@@ -241,10 +241,12 @@ public sealed partial class ProcessPolicyTweak : IDynamicTweak
         {
             // A process that failed any part of the change is not tried again while it lives; its
             // record still holds whatever was applied.
-            if (!ApplyOne(pm, rec, want)) _unreachable.Add(rec.Key);
+            bool applied = ApplyOne(pm, rec, want);
+            if (!applied) _unreachable.Add(rec.Key);
 
-            // Each throttled name is announced once until the next revert.
-            if (want.Throttle is ThrottleState.EcoQos || want.Priority is ProcessPriority.BelowNormal)
+            // Each throttled name is announced once until the next revert, and only once its
+            // writes succeeded.
+            if (applied && (want.Throttle is ThrottleState.EcoQos || want.Priority is ProcessPriority.BelowNormal))
             {
                 if (_announced.Add(rec.Name)) restored.Add(rec.Name);
             }
