@@ -48,6 +48,7 @@ public partial class App : Application
     private bool _steppedAside;   // auto-hide: fullscreen app on same monitor
     private bool _fullscreenOverride;
     private bool _pointerOver;
+    private bool _busy;
     private bool _efficient;
 
     internal App(SingleInstance instance, System.Collections.Generic.IReadOnlySet<string> switches)
@@ -98,7 +99,7 @@ public partial class App : Application
             _host.GameChanged += g =>
                 Dispatcher.BeginInvoke(() => { if (!_exiting) _vm!.OnGameChanged(g); });
             _host.BusyChanged += b =>
-                Dispatcher.BeginInvoke(() => { if (!_exiting) { _vm!.OnBusyChanged(b); UpdateEfficiency(b); } });
+                Dispatcher.BeginInvoke(() => { if (!_exiting) { _vm!.OnBusyChanged(b); UpdateEfficiency(_busy = b); } });
             _host.ListsChanged += () =>
                 Dispatcher.BeginInvoke(() => { if (!_exiting) _vm!.OnListsChanged(); }, DispatcherPriority.Background);
             _host.LibraryScanned += r =>
@@ -248,12 +249,13 @@ public partial class App : Application
         _vm.OnMetrics(sample, cmp);
     }
 
-    /// Throttle only while genuinely not in use. Being busy counts as in use.
+    /// Throttle only while genuinely not in use. Being busy counts as in use, until the host
+    /// reports it is no longer busy.
     private void UpdateEfficiency(bool busy = false)
     {
         // Efficiency mode is wanted only when the widget is not busy, not under the pointer and
         // not active. Any one of these cancels it.
-        bool want = !(busy || _pointerOver || _widget?.IsActive == true);
+        bool want = !(busy || _busy || _pointerOver || _widget?.IsActive == true);
         // Efficiency mode is only set through SelfPolicy when the wanted state actually changes.
         if (want == _efficient) return;
         _efficient = want;

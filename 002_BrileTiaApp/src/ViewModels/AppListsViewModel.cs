@@ -317,10 +317,10 @@ public sealed class AppListsViewModel : ObservableObject
 
     private async void Edit(Action<AppSettings> change)
     {
-        // A failed edit leaves the rows as they were: returning before Reload keeps the view
-        // matching settings that did not change. async void is needed because RelayCommand row
-        // actions are plain Actions.
-        try { await _host.EditListsAsync(change); } catch (Exception) { return; }
+        // A failed edit leaves the rows as they were and says why: returning before Reload keeps
+        // the view matching settings that did not change. async void is needed because
+        // RelayCommand row actions are plain Actions.
+        try { await _host.EditListsAsync(change); } catch (Exception ex) { Note = Loc.Format("act.app.error", ex.Message); return; }
         Reload();
     }
 

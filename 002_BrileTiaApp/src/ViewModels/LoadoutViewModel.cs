@@ -90,7 +90,7 @@ public sealed class LoadoutViewModel : ObservableObject
         OnPropertyChanged(string.Empty);
     }
 
-    private void Reset() { _o = ModeCatalog.Defaults(_mode); Save(); Rebuild(); OnPropertyChanged(string.Empty); }
+    private void Reset() { _o = ModeCatalog.Defaults(_mode); Changed(); Rebuild(); OnPropertyChanged(string.Empty); }
 
     private void Rebuild()
     {

@@ -254,6 +254,8 @@ public sealed class ScanViewModel : ObservableObject
         _wasEmpty = Items.Count == 0;
 
         OnPropertyChanged(nameof(IsEmpty));
+        OnPropertyChanged(nameof(HasMore));
+        OnPropertyChanged(nameof(ShowAllText));
     }
 
     private int IndexOf(string name)

@@ -396,6 +396,7 @@ public sealed class WidgetViewModel : ObservableObject
         OnPropertyChanged(nameof(HeroTitle));
         OnPropertyChanged(nameof(HeroMicro));
         OnPropertyChanged(nameof(DataLog));
+        OnPropertyChanged(nameof(SwitchSub));
     }
 
     public void OnBusyChanged(bool busy)
