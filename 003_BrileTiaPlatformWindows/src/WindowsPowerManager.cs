@@ -164,12 +164,13 @@ public sealed class WindowsPowerManager : IPowerManager
             catch (EntryPointNotFoundException) { }
         }
 
-        // Overlay fallback: the DC slot applies on battery, the AC slot otherwise.
+        // Overlay fallback: the DC slot applies on battery, the AC slot otherwise; a single slot
+        // holds its one value in AC on either source.
         try
         {
             // ACLineStatus 0 means offline; if the status read fails, AC is assumed.
             bool onBattery = NativeMethods.GetSystemPowerStatus(out NativeMethods.SYSTEM_POWER_STATUS status) && status.ACLineStatus == 0;
-            Guid? target = onBattery ? mode.Dc : mode.Ac;
+            Guid? target = onBattery && !mode.SingleSlot ? mode.Dc : mode.Ac;
             // No mode for the current power source counts as success with nothing changed.
             if (target is not { } guid)
                 return true;

@@ -34,7 +34,8 @@ public sealed class WindowsServiceManager : IServiceManager
         {
             using var controller = new ServiceController(serviceName);
             if (controller.Status == ServiceControllerStatus.Stopped) return true;
-            if (!controller.CanStop) return false;
+            // A service already stopping accepts no controls; it is waited for below.
+            if (!controller.CanStop && controller.Status != ServiceControllerStatus.StopPending) return false;
             // Dependent services are not stopped here, so the stop call fails if a running service
             // depends on this one.
             if (controller.Status != ServiceControllerStatus.StopPending) controller.Stop(stopDependentServices: false); // a dependent may have begun stopping
