@@ -99,7 +99,7 @@ public partial class App : Application
             _host.GameChanged += g =>
                 Dispatcher.BeginInvoke(() => { if (!_exiting) _vm!.OnGameChanged(g); });
             _host.BusyChanged += b =>
-                Dispatcher.BeginInvoke(() => { if (!_exiting) { _vm!.OnBusyChanged(b); UpdateEfficiency(_busy = b); } });
+                Dispatcher.BeginInvoke(() => { if (!_exiting) { _vm!.OnBusyChanged(b); _busy = b; UpdateEfficiency(); } });
             _host.ListsChanged += () =>
                 Dispatcher.BeginInvoke(() => { if (!_exiting) _vm!.OnListsChanged(); }, DispatcherPriority.Background);
             _host.LibraryScanned += r =>
@@ -251,11 +251,11 @@ public partial class App : Application
 
     /// Throttle only while genuinely not in use. Being busy counts as in use, until the host
     /// reports it is no longer busy.
-    private void UpdateEfficiency(bool busy = false)
+    private void UpdateEfficiency()
     {
         // Efficiency mode is wanted only when the widget is not busy, not under the pointer and
         // not active. Any one of these cancels it.
-        bool want = !(busy || _busy || _pointerOver || _widget?.IsActive == true);
+        bool want = !(_busy || _pointerOver || _widget?.IsActive == true);
         // Efficiency mode is only set through SelfPolicy when the wanted state actually changes.
         if (want == _efficient) return;
         _efficient = want;
