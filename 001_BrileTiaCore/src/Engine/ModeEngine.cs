@@ -41,7 +41,6 @@ namespace BrileTia.Core.Engine
             _planFactory = planFactory;
         }
 
-        /// <summary>Same one-delegate-per-event contract as <see cref="IGameTracker.TrackedGamesChanged"/>.</summary>
         public event Action<EngineState>? StateChanged;
         public event Action<bool>? JournalPresenceChanged;
         public EngineState State => Volatile.Read(ref _published);

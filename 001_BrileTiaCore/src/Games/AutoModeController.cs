@@ -12,9 +12,9 @@ namespace BrileTia.Core.Games;
 public enum AutoAction
 {
     None,
-    /// <summary>Arm <see cref="Metrics.FpsSampler"/> for the game, then <see cref="Session.Activate"/>.</summary>
+    /// <summary>Arm <see cref="IFpsSource.Track"/> for the game, then <see cref="ModeEngine.Activate"/>.</summary>
     Activate,
-    /// <summary><see cref="Session.Deactivate"/> with <see cref="ExitReason.CleanExit"/>.</summary>
+    /// <summary><see cref="ModeEngine.Deactivate"/> after the game exited.</summary>
     DeactivateClean,
 }
 

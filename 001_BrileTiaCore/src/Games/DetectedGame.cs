@@ -77,7 +77,7 @@ public sealed class GameDetector
         // Keys would throw.
         foreach (var key in _pathCache.Keys.Where(k => !alive.Contains(k)).ToList()) _pathCache.Remove(key);
 
-        var candidates = new List<(DetectedGame g, int rank, double gpu)>();
+        var candidates = new List<(DetectedGame game, int rank, double gpu)>();
         // Each list is read once per call.
         var userGames = _userGames;
         var userNotGames = _userNotGames;
@@ -127,15 +127,15 @@ public sealed class GameDetector
                 // With the default threshold of 25, a fullscreen foreground window at 24% GPU load
                 // is not counted; at 25% it is.
                 if (isFg && foreground.IsFullscreen && gpu >= FullscreenGpuThreshold)
-                    candidates.Add((new(p.Key, p.Name, $"fullscreen-gpu"), 1, gpu));
+                    candidates.Add((new(p.Key, p.Name, "fullscreen-gpu"), 1, gpu));
             }
         }
 
         if (candidates.Count == 0) return null;
         // Ties on rank prefer the foreground process, then higher GPU load, then the newest
         // process by creation time.
-        return candidates.OrderByDescending(c => c.rank).ThenByDescending(c => c.Item1.Key.Pid == foreground?.Pid)
-            .ThenByDescending(c => c.gpu).ThenByDescending(c => c.Item1.Key.CreateTimeTicks).First().Item1;
+        return candidates.OrderByDescending(c => c.rank).ThenByDescending(c => c.game.Key.Pid == foreground?.Pid)
+            .ThenByDescending(c => c.gpu).ThenByDescending(c => c.game.Key.CreateTimeTicks).First().game;
     }
 
     /// <summary>Whether <paramref name="path"/> lies in a known game library folder.</summary>

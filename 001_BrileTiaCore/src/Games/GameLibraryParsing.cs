@@ -114,30 +114,30 @@ public static class GameLibraryParsing
                 AllowTrailingCommas = true,
                 CommentHandling = JsonCommentHandling.Skip,
             });
-            JsonElement r = doc.RootElement;
-            if (r.ValueKind != JsonValueKind.Object)
+            JsonElement root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
                 return null;
             // The flag is accepted both as a JSON boolean and as the string "true" in any case;
             // any other value, or no value, counts as complete.
-            if (JsonProperty(r, "bIsIncompleteInstall") is { } incomplete
+            if (JsonProperty(root, "bIsIncompleteInstall") is { } incomplete
                 && (incomplete.ValueKind == JsonValueKind.True
                     || incomplete.ValueKind == JsonValueKind.String
                        && string.Equals(incomplete.GetString(), "true", StringComparison.OrdinalIgnoreCase)))
                 return null;
             // AppCategories, when present, must say it is a game.
-            if (JsonProperty(r, "AppCategories") is { ValueKind: JsonValueKind.Array } cats
+            if (JsonProperty(root, "AppCategories") is { ValueKind: JsonValueKind.Array } cats
                 && !cats.EnumerateArray().Any(c =>
                      c.ValueKind == JsonValueKind.String
                      && string.Equals(c.GetString(), "games", StringComparison.OrdinalIgnoreCase)))
                 return null;
 
-            string location = JsonText(r, "InstallLocation");
+            string location = JsonText(root, "InstallLocation");
             if (location == null)
                 return null;
             return new EpicApp(
-                JsonText(r, "DisplayName") ?? LastSegment(location),
+                JsonText(root, "DisplayName") ?? LastSegment(location),
                 location,
-                JsonText(r, "LaunchExecutable"));
+                JsonText(root, "LaunchExecutable"));
         }
         catch (Exception ex) when (ex is JsonException or ArgumentException)
         {
@@ -185,7 +185,7 @@ public static class GameLibraryParsing
 
     /// <summary>
     /// A Microsoft Store install's display name and executables, read from its
-    /// <c>appxmanifest.xml</c>. Executables that target a console only are dropped.
+    /// <c>MicrosoftGame.config</c>. Executables that target a console only are dropped.
     /// </summary>
     public static (string DisplayName, IReadOnlyList<string> Executables) XboxConfig(string xml)
     {
@@ -610,13 +610,13 @@ public static class GameLibraryParsing
     {
         var merged = new List<InstalledGame>();
         var keys = new List<string>();
-        foreach (InstalledGame choice in found)
+        foreach (InstalledGame game in found)
         {
-            if (choice is null || string.IsNullOrWhiteSpace(choice.InstallDir))
+            if (game is null || string.IsNullOrWhiteSpace(game.InstallDir))
                 continue;
             // The list is normalised and de-duplicated before the empty check, so an entry of only
             // blank names counts as empty.
-            var exes = (choice.Executables ?? Array.Empty<string>())
+            var exes = (game.Executables ?? Array.Empty<string>())
                 .Where(e => !string.IsNullOrWhiteSpace(e))
                 .Select(e => e.Trim().ToLowerInvariant())
                 .Distinct(StringComparer.Ordinal)
@@ -624,7 +624,7 @@ public static class GameLibraryParsing
             if (exes.Count == 0)
                 continue; // an install without executables is left out
 
-            string key = FolderKey(choice.InstallDir);
+            string key = FolderKey(game.InstallDir);
             int existing = keys.IndexOf(key);
             // Exact duplicates are merged before the nesting check below, which would otherwise
             // drop them, since a folder is the same as itself.
@@ -641,12 +641,12 @@ public static class GameLibraryParsing
             if (keys.Any(k => SameOrNestedFolder(k, key)))
                 continue; // a mod or minigame inside a folder already counted
 
-            string name = string.IsNullOrWhiteSpace(choice.Name)
-                ? LastSegment(choice.InstallDir)
-                : choice.Name.Trim();
+            string name = string.IsNullOrWhiteSpace(game.Name)
+                ? LastSegment(game.InstallDir)
+                : game.Name.Trim();
             // Executables are stored already normalised, so later merges into this entry can
             // compare ordinally.
-            merged.Add(choice with { Name = name, Executables = exes });
+            merged.Add(game with { Name = name, Executables = exes });
             keys.Add(key);
         }
         // Sorted only after merging, so "first entry wins" refers to input order, not name order.
@@ -790,7 +790,7 @@ public static class GameLibraryParsing
 
     // --- Valve KeyValues parser ---------------------------------------------------------------
 
-    private enum Token { Text, Open, Close }
+    private enum TokenKind { Text, Open, Close }
 
     private sealed class KvNode
     {
@@ -807,23 +807,23 @@ public static class GameLibraryParsing
     {
         var roots = new List<KvNode>();
         var stack = new Stack<List<KvNode>>();
-        List<KvNode> set = roots;
+        List<KvNode> current = roots;
         string pendingKey = null;
         int i = 0;
-        while (NextToken(text, ref i, out string token, out Token kind))
+        while (NextToken(text, ref i, out string token, out TokenKind kind))
         {
             switch (kind)
             {
-                case Token.Text:
+                case TokenKind.Text:
                     if (pendingKey == null)
                         pendingKey = token;
                     else
                     {
-                        set.Add(new KvNode(pendingKey) { Value = token });
+                        current.Add(new KvNode(pendingKey) { Value = token });
                         pendingKey = null;
                     }
                     break;
-                case Token.Open:
+                case TokenKind.Open:
                     // Nesting deeper than MaxKeyValuesDepth stops the parse and returns what was
                     // read so far, keeping the stack bounded on hostile input.
                     if (stack.Count >= MaxKeyValuesDepth)
@@ -831,18 +831,18 @@ public static class GameLibraryParsing
                     var child = new List<KvNode>();
                     // A block with no key before it gets an empty key, so it is kept but never
                     // matches Is or Get.
-                    set.Add(new KvNode(pendingKey ?? string.Empty) { Children = child });
-                    stack.Push(set);
-                    set = child;
+                    current.Add(new KvNode(pendingKey ?? string.Empty) { Children = child });
+                    stack.Push(current);
+                    current = child;
                     pendingKey = null;
                     break;
-                case Token.Close:
+                case TokenKind.Close:
                     // A dangling key with no value before "}" is discarded rather than paired with
                     // the next token.
                     pendingKey = null;
                     // An unmatched "}" at top level is ignored instead of underflowing the stack.
                     if (stack.Count > 0)
-                        set = stack.Pop();
+                        current = stack.Pop();
                     break;
             }
         }
@@ -850,10 +850,10 @@ public static class GameLibraryParsing
     }
 
     /// <summary>Next token: quoted strings, bare words, braces; comments and conditionals skipped.</summary>
-    private static bool NextToken(string s, ref int i, out string token, out Token kind)
+    private static bool NextToken(string s, ref int i, out string token, out TokenKind kind)
     {
         token = string.Empty;
-        kind = Token.Text;
+        kind = TokenKind.Text;
         while (i < s.Length)
         {
             char c = s[i];
@@ -867,8 +867,8 @@ public static class GameLibraryParsing
                 while (i < s.Length && s[i] != '\n') i++;
                 continue;
             }
-            if (c == '{') { i++; kind = Token.Open; return true; }
-            if (c == '}') { i++; kind = Token.Close; return true; }
+            if (c == '{') { i++; kind = TokenKind.Open; return true; }
+            if (c == '}') { i++; kind = TokenKind.Close; return true; }
             // Conditions like "[$WIN32]" are skipped up to "]" or the line end, so they are not
             // read as keys or values.
             if (c == '[') // a [$CONDITION], not a string in itself

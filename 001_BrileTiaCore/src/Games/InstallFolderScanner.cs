@@ -8,7 +8,7 @@ using System.Threading;
 namespace BrileTia.Core.Games
 {
     /// <summary>
-    /// Finds the game's <c>.exe</c> files on disk (REQUIREMENTS 4.5, 5.3) — enumeration only, nothing here parses anything.
+    /// Finds the game's <c>.exe</c> files on disk — enumeration only, nothing here parses anything.
     /// </summary>
     public static class InstallFolderScanner
     {
@@ -28,7 +28,7 @@ namespace BrileTia.Core.Games
             FindExeFiles(root, budget, cancel, out _, maxDepth, maxFiles);
 
         /// <summary>
-        /// REQUIREMENTS 4.5. Order-stable and timing-free except for the budget checks (so tests can drive it
+        /// Order-stable and timing-free except for the budget checks (so tests can drive it
         /// with a pre-cancelled token or a zero/huge budget). The budget is checked every 256 entries too, so a
         /// single very wide directory can't blow past it.
         /// <paramref name="cutShort"/> is true when enumeration stopped early on the budget or a cancellation.
