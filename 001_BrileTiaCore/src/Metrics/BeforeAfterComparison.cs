@@ -150,12 +150,12 @@ public sealed class BeforeAfterComparison
     /// <summary>Background CPU without the known games.</summary>
     public static double BackgroundExcludingGames(MetricSample s, IReadOnlySet<ProcessKey> games)
     {
-        double games_ = 0;
+        double gameCpu = 0;
         foreach (var k in games)
-            if (!s.GameKeys.Contains(k) && s.ProcessCpu.TryGetValue(k, out var c)) games_ += c;
+            if (!s.GameKeys.Contains(k) && s.ProcessCpu.TryGetValue(k, out var c)) gameCpu += c;
         // The result is clamped at zero because per-process CPU can add up to more than the
         // background total it is subtracted from.
-        return Math.Max(0, s.BackgroundCpuPercent - games_);
+        return Math.Max(0, s.BackgroundCpuPercent - gameCpu);
     }
 
     /// <summary>Compares the metrics of two sample windows by their medians.</summary>

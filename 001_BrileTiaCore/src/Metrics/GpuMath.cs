@@ -17,10 +17,10 @@ public static class GpuMath
         var byKey = new System.Collections.Generic.Dictionary<string, double>(System.StringComparer.OrdinalIgnoreCase);
         foreach (var e in engines)
         {
-            // A missing key leaves wrote at 0, so the first instance starts the sum.
-            byKey.TryGetValue(e.EngineKey, out var wrote);
+            // A missing key leaves sum at 0, so the first instance starts the sum.
+            byKey.TryGetValue(e.EngineKey, out var sum);
             // Negative readings are floored at 0 before summing so they cannot cancel real load.
-            byKey[e.EngineKey] = wrote + System.Math.Max(0, e.UtilizationPercent);
+            byKey[e.EngineKey] = sum + System.Math.Max(0, e.UtilizationPercent);
         }
         // Sums can exceed 100, e.g. two pids at 60% on one engine give 120, reported as 100.
         return System.Math.Min(100, byKey.Values.DefaultIfEmpty(0).Max());
@@ -37,8 +37,8 @@ public static class GpuMath
         {
             // Only engines whose parsed type is 3D count toward per-process demand.
             if (!e.EngineType.Equals("3D", System.StringComparison.OrdinalIgnoreCase)) continue;
-            map.TryGetValue(e.Pid, out var wrote);
-            map[e.Pid] = wrote + System.Math.Max(0, e.UtilizationPercent);
+            map.TryGetValue(e.Pid, out var sum);
+            map[e.Pid] = sum + System.Math.Max(0, e.UtilizationPercent);
         }
         return map;
     }
@@ -49,12 +49,12 @@ public static class GpuMath
         // Expected form is pid_<number>_<engine key>; anything else is rejected with the outputs
         // left empty.
         if (!instance.StartsWith("pid_", System.StringComparison.OrdinalIgnoreCase)) return false;
-        var wrote = instance.AsSpan(4);
-        int underscore = wrote.IndexOf('_');
+        var rest = instance.AsSpan(4);
+        int underscore = rest.IndexOf('_');
         // An underscore right after the prefix means an empty pid and fails.
         if (underscore <= 0) return false;
-        if (!int.TryParse(wrote.Slice(0, underscore), out pid)) return false;
-        engineKey = wrote.Slice(underscore + 1).ToString();
+        if (!int.TryParse(rest.Slice(0, underscore), out pid)) return false;
+        engineKey = rest.Slice(underscore + 1).ToString();
         // The last engtype_ marker is used, so the type is whatever follows it to the end of the
         // name; with no marker the type is empty.
         int marker = instance.LastIndexOf("engtype_", System.StringComparison.OrdinalIgnoreCase);

@@ -75,20 +75,20 @@ public sealed class MetricsSampler
         int selfSession = _processes.CurrentSessionId;
         double totalCpu = 0, bgCpu = 0, gameCpu = 0, selfCpu = 0, windowsCpu = 0;
         long selfMem = 0, selfWs = 0, windowsPriv = 0;
-        int win = 0, gamePidRun = 0, fgPidRun = 0, protRun = 0, boostPidRun = 0;
+        int windowsCount = 0, gameCount = 0, foregroundCount = 0, protectedCount = 0, boostedCount = 0;
 
         // Per-name app grouping, only when CollectAllApps is on.
         Dictionary<string, (ProcessKey Key, string Name, double Peak, double Cpu, long Mem, int Pids, ProcessRole Role)>? appsByName =
             CollectAllApps ? new(StringComparer.OrdinalIgnoreCase) : null;
-        int bgPidRun = 0;
+        int backgroundCount = 0;
         int totalThreads = 0;
 
         // Background apps grouped by executable name, keeping the key of the busiest instance
         // alongside the cpu sum.
-        var topBackround = new List<TopProcess>(snapshot.Count);
+        var topCandidates = new List<TopProcess>(snapshot.Count);
         var bgByName = new Dictionary<string, (ProcessKey Key, string Name, double PeakCpu, double SumCpu, long SumMem, int Pids)>(StringComparer.OrdinalIgnoreCase);
         var nextLast = new Dictionary<ProcessKey, long>(snapshot.Count);
-        var pidsByRole = new Dictionary<ProcessKey, double>();
+        var processCpu = new Dictionary<ProcessKey, double>();
         var ctx = new ClassificationContext(selfSession, selfPid, protectedNames, games,
                                             NoNames, fgPid);
         var boostNames = boostedNames ?? NoNames;
@@ -100,7 +100,7 @@ public sealed class MetricsSampler
             nextLast[p.Key] = p.CpuTime100ns;
             // Pid 0 is counted once as Windows and then skipped, so its idle time never enters any
             // CPU total.
-            if (p.Pid == 0) { win++; continue; } // System Idle Process — counted with Windows, otherwise skipped
+            if (p.Pid == 0) { windowsCount++; continue; } // System Idle Process — counted with Windows, otherwise skipped
 
             double cpu = 0;
             // A process with no previous reading (new since the last sample) contributes 0 this
@@ -132,7 +132,7 @@ public sealed class MetricsSampler
             {
                 // Windows is one aggregate bucket: exclude it from the ranked Processes list
                 // and carry it separately for the Resources table row.
-                win++;
+                windowsCount++;
                 windowsCpu += cpu;
                 windowsPriv += p.PrivateBytes;
             }
@@ -140,10 +140,10 @@ public sealed class MetricsSampler
             {
                 switch (appRole)
                 {
-                    case ProcessRole.Game: gamePidRun++; break;
-                    case ProcessRole.Foreground: fgPidRun++; break;
-                    case ProcessRole.Protected: protRun++; break;
-                    case ProcessRole.Boosted: boostPidRun++; break;
+                    case ProcessRole.Game: gameCount++; break;
+                    case ProcessRole.Foreground: foregroundCount++; break;
+                    case ProcessRole.Protected: protectedCount++; break;
+                    case ProcessRole.Boosted: boostedCount++; break;
                 }
 
                 if (appsByName is not null)
@@ -168,7 +168,7 @@ public sealed class MetricsSampler
                 // background target must not be attributed as background to itself.
                 if (boostNames.Count == 0 || !boostNames.Contains(p.Name.ToLowerInvariant()))
                 {
-                    bgPidRun++;
+                    backgroundCount++;
                     bgByName[p.Name] = bgByName.TryGetValue(p.Name, out var a)
                         ? (cpu > a.PeakCpu ? p.Key : a.Key, a.Name, Math.Max(a.PeakCpu, cpu),
                            a.SumCpu + cpu, a.SumMem + p.PrivateBytes, a.Pids + 1)
@@ -180,11 +180,11 @@ public sealed class MetricsSampler
             // The top list is not limited to background processes; any non-idle process over 0.05%
             // qualifies, including Windows ones.
             if (cpu > 0.05)
-                topBackround.Add(new TopProcess(p.Name, p.Pid, cpu, p.PrivateBytes));
+                topCandidates.Add(new TopProcess(p.Name, p.Pid, cpu, p.PrivateBytes));
             // Only processes over 0.2% enter the per-process CPU map, keeping small ones out of
             // every stored sample.
             if (cpu > 0.2)
-                pidsByRole[p.Key] = cpu;
+                processCpu[p.Key] = cpu;
         }
 
         // The new baseline replaces the old one wholesale, so processes that exited drop out of
@@ -208,7 +208,7 @@ public sealed class MetricsSampler
         FpsReading? fps = null;
         try { fps = Fps?.Read(); } catch { fps = null; }
 
-        var topProcesses = topBackround
+        var topProcesses = topCandidates
             .OrderByDescending(p => p.CpuPercent)
             .Take(5).ToList();
 
@@ -228,18 +228,18 @@ public sealed class MetricsSampler
             DiskActivePercent = Clamp(counters?.DiskActivePercent ?? 0),
             NetworkBytesPerSec = Math.Max(0, counters?.NetworkBytesPerSec ?? 0),
             ProcessCount = snapshot.Count,
-            BackgroundProcessCount = bgPidRun,
+            BackgroundProcessCount = backgroundCount,
             BackgroundAppCount = bgByName.Count,
-            WindowsProcessCount = win,
+            WindowsProcessCount = windowsCount,
             WindowsCpuPercent = Clamp(windowsCpu),
             WindowsPrivateBytes = windowsPriv,
-            GameProcessCount = gamePidRun,
-            ForegroundProcessCount = fgPidRun,
-            ProtectedProcessCount = protRun,
-            BoostedProcessCount = boostPidRun,
+            GameProcessCount = gameCount,
+            ForegroundProcessCount = foregroundCount,
+            ProtectedProcessCount = protectedCount,
+            BoostedProcessCount = boostedCount,
             ThreadCount = totalThreads,
             TopProcesses = topProcesses,
-            ProcessCpu = pidsByRole,
+            ProcessCpu = processCpu,
             Fps = fps is { Frames: > 0 } ? fps.Fps : null,
             FpsOnePercentLow = fps is { Frames: > 0 } ? fps.OnePercentLow : null,
             GameKeys = games.ToHashSet(),
