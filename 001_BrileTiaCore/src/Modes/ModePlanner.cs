@@ -144,14 +144,14 @@ public static class ModePlanner
         }
 
         // Known games join the protected set so the policy and freezing never touch them.
-        var appTweak = new HashSet<string>(protectedNames, StringComparer.OrdinalIgnoreCase);
-        appTweak.UnionWith(ProcessLists.KnownGames);
-        tweaks.Add(new ProcessPolicyTweak(o, appTweak, liveProtected));
+        var policyProtected = new HashSet<string>(protectedNames, StringComparer.OrdinalIgnoreCase);
+        policyProtected.UnionWith(ProcessLists.KnownGames);
+        tweaks.Add(new ProcessPolicyTweak(o, policyProtected, liveProtected));
         if (o.FreezeBackground)
         {
             // Same protected set as the process policy. BoostApps (the user's creative apps) widen
             // it, and the close list joins when listed apps are closed anyway.
-            var freezeProtected = new HashSet<string>(appTweak, StringComparer.OrdinalIgnoreCase);
+            var freezeProtected = new HashSet<string>(policyProtected, StringComparer.OrdinalIgnoreCase);
             freezeProtected.UnionWith(o.BoostApps.Select(ProcessLists.NormalizeUserEntry));
             // Closed apps are protected from freezing so a freeze cannot get in the way of their
             // closing; Max already set CloseListedApps, so the second test only repeats it.

@@ -16,19 +16,17 @@ public static class ProcessClassifier
     public static IReadOnlyDictionary<ProcessKey, ProcessRole> Classify(
         IReadOnlyList<ProcessEntry> processes, ClassificationContext ctx)
     {
-        int fg;
         var result = new Dictionary<ProcessKey, ProcessRole>(processes.Count);
         var relatives = GameRelatives(processes, ctx.GameKeys);
 
         IReadOnlySet<int>? fgTree = null;
         if (ctx.ForegroundPid is { } fgPid)
         {
-            fg = fgPid;
-            var fgProc = processes.FirstOrDefault(p => p.Pid == fg);
+            var fgProc = processes.FirstOrDefault(p => p.Pid == fgPid);
             // A foreground explorer.exe does not pull its children into Foreground, since every
             // program started from the shell descends from it.
             if (fgProc is not null && !string.Equals(fgProc.Name, "explorer.exe", StringComparison.OrdinalIgnoreCase))
-                fgTree = Descendants(processes, fg);
+                fgTree = Descendants(processes, fgPid);
         }
         foreach (var p in processes)
         {
@@ -42,7 +40,7 @@ public static class ProcessClassifier
         return result;
     }
 
-    /// <summary>부모 체인 기반 포어그라운드 자손 집합 (프로세스 셸 등).</summary>
+    /// <summary>The foreground process's descendants, found through the parent chain (process shells and the like).</summary>
     public static IReadOnlySet<int> Descendants(IReadOnlyList<ProcessEntry> processes, int rootPid)
     {
         var set = new HashSet<int>();
@@ -53,7 +51,7 @@ public static class ProcessClassifier
         while (queue.Count > 0)
         {
             var cur = queue.Dequeue();
-            // PID 재사용 오탐 방지: 부모의 생성시각보다 이전에 시작된 프로세스는 원조 부모의 자손이 아님.
+            // Guards against PID reuse: a process started before its parent was created is not a descendant of the original parent.
             foreach (var p in processes)
             {
                 // Because rootPid is excluded, the root itself never appears in the set, even when
@@ -88,7 +86,7 @@ public static class ProcessClassifier
 
         if (ctx.ProtectedNames.Contains(nameLower)) return ProcessRole.Protected;
 
-        // PresentMon 캡처 도구는 strict — 캡처 중 스로틀되면 샘플이 틀어진다.
+        // The PresentMon capture tool is strict: throttled while capturing, it skews the samples.
         if (nameLower.StartsWith("presentmon", StringComparison.Ordinal)) return ProcessRole.Protected;
 
         if (gameRelatives is not null && gameRelatives.Contains(p.Pid))
@@ -101,7 +99,7 @@ public static class ProcessClassifier
     }
 
     /// <summary>
-    /// 게임 프로세스의 조상(시스템 프로세스 제외, 생성시각 역전·순환 가드)과 자손 PID 집합. 게임 자신은 제외.
+    /// The PIDs of the game processes' ancestors (system processes left out, guarded against reversed creation times and cycles) and descendants. The games themselves are left out.
     /// </summary>
     public static IReadOnlySet<int> GameRelatives(
         IReadOnlyList<ProcessEntry> processes, IReadOnlySet<ProcessKey> gameKeys)
@@ -114,20 +112,20 @@ public static class ProcessClassifier
 
         foreach (var game in processes.Where(p => gameKeys.Contains(p.Key)))
         {
-            // 1) 조상 폴백 — 최대 8단계.
+            // 1) Ancestors, up to 8 levels.
             var cur = game;
             for (var i = 0; i < 8; i++)
             {
                 // The ancestor walk stops at system pids and after 8 steps, so shells high up the
                 // chain are not all protected.
                 if (!byPid.TryGetValue(cur.ParentPid, out var par) || par.Pid <= 4) break;
-                if (par.CreateTimeTicks > cur.CreateTimeTicks) break;   // PID 재사용 방어
+                if (par.CreateTimeTicks > cur.CreateTimeTicks) break;   // PID reuse guard
                 // A pid already present ends the walk, which breaks parent cycles and avoids
                 // re-walking ancestry shared by two game processes.
-                if (!result.Add(par.Pid)) break;                        // 순환/중복 방어
+                if (!result.Add(par.Pid)) break;                        // cycle/duplicate guard
                 cur = par;
             }
-            // 2) 자손 폴백 — 부모 생성시각보다 이전에 시작된 프로세스는 PID 재사용 오탐이므로 제외.
+            // 2) Descendants; a process started before its parent was created is a reused PID, so it is left out.
             var queue = new Queue<ProcessEntry>([game]);
             var visited = new HashSet<int> { game.Pid };
             while (queue.Count > 0)

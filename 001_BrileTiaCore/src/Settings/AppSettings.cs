@@ -97,16 +97,16 @@ public sealed class AppSettings
         // A game with no executables is never treated as dismissed, because All over an empty list
         // would return true.
         if (g.Exes.Count == 0) return false;
-        var not = new HashSet<string>(
+        var notGames = new HashSet<string>(
             NotGames.Select(ProcessLists.NormalizeUserEntry), StringComparer.OrdinalIgnoreCase);
-        return g.Exes.All(e => not.Contains(ProcessLists.NormalizeUserEntry(e)));
+        return g.Exes.All(e => notGames.Contains(ProcessLists.NormalizeUserEntry(e)));
     }
 
-    /// <summary>The executables of every found game not dismissed via
+    /// <summary>The executables of every found game notGames dismissed via
     /// NotGameDirs or NotGames; they join ProtectedNames.</summary>
     public IReadOnlySet<string> FoundGameExes()
     {
-        var not = new HashSet<string>(
+        var notGames = new HashSet<string>(
             NotGames.Select(ProcessLists.NormalizeUserEntry), StringComparer.OrdinalIgnoreCase);
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var g in FoundGames)
@@ -119,7 +119,7 @@ public sealed class AppSettings
                 var norm = ProcessLists.NormalizeUserEntry(exe);
                 // An executable that normalizes to an empty string is skipped, so an empty name
                 // never enters the protected set.
-                if (norm.Length > 0 && !not.Contains(norm)) set.Add(norm);
+                if (norm.Length > 0 && !notGames.Contains(norm)) set.Add(norm);
             }
         }
         return set;
@@ -167,8 +167,7 @@ public sealed class AppSettings
         foreach (var prop in typeof(AppSettings).GetProperties())
         {
             if (!prop.CanRead || !prop.CanWrite) continue;
-            var v = prop.GetValue(other);
-            prop.SetValue(this, v);
+            prop.SetValue(this, prop.GetValue(other));
         }
     }
 

@@ -92,7 +92,7 @@ public sealed class PowerPlanTweak : ITweak
         entry.SetState(state);
         ctx.Log.Add(ActivityLevel.Info, "act.power.switched", state.AppliedName);
 
-        /// <summary>Tries an Overlay "power slider" position. The result is visible via GetPowerMode.</summary>
+        // Tries an Overlay "power slider" position. The result is visible via GetPowerMode.
         bool TryMode(Guid mode, bool battery = false)
         {
             if (state.OriginalModeAc is null) return false;
@@ -125,7 +125,7 @@ public sealed class PowerPlanTweak : ITweak
             return false;
         }
 
-        /// <summary>Activates a built-in Windows plan; if it is not listed, a temporary copy is created.</summary>
+        // Activates a built-in Windows plan; if it is not listed, a temporary copy is created.
         bool ActivateBuiltIn(Guid builtIn, string displayName)
         {
             if (original == builtIn) return true;
@@ -142,7 +142,7 @@ public sealed class PowerPlanTweak : ITweak
             return CreateAndActivate(builtIn, PowerGuids.BrileTiaUltimate, "BrileTiaBoost " + displayName + " (temporary)", null);
         }
 
-        /// <summary>Letting Windows create the plan yields a unique GUID; only then is it applied.</summary>
+        // Letting Windows create the plan yields a unique GUID; only then is it applied.
         bool CreateAndActivate(Guid source, Guid destination, string name, Func<Guid, bool>? configure)
         {
             if (power.GetSchemes().Any(s => s.Id == destination))
@@ -209,14 +209,14 @@ public sealed class PowerPlanTweak : ITweak
             var curMode = power.GetPowerMode();
             // The slider is restored only if it still shows the applied or the original value (or
             // cannot be read), so a later change the user made is kept.
-            bool acChanged = curMode is null || curMode.Ac == mAc || curMode.Ac == oAc;
-            bool dcChanged = !state.SingleSlot && state.AppliedModeDc is { } mDc && state.OriginalModeDc is { } oDc
+            bool restoreAc = curMode is null || curMode.Ac == mAc || curMode.Ac == oAc;
+            bool restoreDc = !state.SingleSlot && state.AppliedModeDc is { } mDc && state.OriginalModeDc is { } oDc
                 && IsKnownMode(oDc) && (curMode?.Dc is null || curMode.Dc == mDc || curMode.Dc == oDc);
-            if (acChanged || dcChanged)
+            if (restoreAc || restoreDc)
             {
                 var restore = new PowerModeState(
-                    acChanged ? oAc : curMode!.Ac,
-                    state.SingleSlot ? oAc : dcChanged ? state.OriginalModeDc : null,
+                    restoreAc ? oAc : curMode!.Ac,
+                    state.SingleSlot ? oAc : restoreDc ? state.OriginalModeDc : null,
                     state.SingleSlot);
                 if (!power.SetPowerMode(restore)) failed.Add("mode");
             }

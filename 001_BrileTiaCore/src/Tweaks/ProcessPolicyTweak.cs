@@ -100,10 +100,10 @@ public sealed partial class ProcessPolicyTweak : IDynamicTweak
 
     public JournalEntry? Prepare(TweakContext ctx)
     {
-        bool heldBack = ThrottlesBackground
+        bool hasWork = ThrottlesBackground
                         || _options.GamePriority is not null || _options.GameHighQos
                         || _options.BoostForeground || _boosted.Count > 0;
-        if (!heldBack) return null;
+        if (!hasWork) return null;
         var entry = new JournalEntry { TweakId = Id, CreatedAt = ctx.Platform.Clock.UtcNow };
         entry.SetState(new State());
         return entry;
@@ -152,7 +152,7 @@ public sealed partial class ProcessPolicyTweak : IDynamicTweak
         }
         // Dead records are dropped a minute after they were last seen; a child started later than
         // that is no longer traced to that parent.
-        foreach (var k in _recentlyDead.Where(d => now - d.Value.Item2 > TimeSpan.FromMinutes(1)).Select(d => d.Key).ToList())
+        foreach (var k in _recentlyDead.Where(d => now - d.Value.Seen > TimeSpan.FromMinutes(1)).Select(d => d.Key).ToList())
         {
             _recentlyDead.Remove(k);
         }
@@ -236,7 +236,7 @@ public sealed partial class ProcessPolicyTweak : IDynamicTweak
         }
         if (work.Count == 0) return;
 
-        var restored = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var newlyThrottled = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (rec, want) in work)
         {
             // A process that failed any part of the change is not tried again while it lives; its
@@ -248,7 +248,7 @@ public sealed partial class ProcessPolicyTweak : IDynamicTweak
             // writes succeeded.
             if (applied && (want.Throttle is ThrottleState.EcoQos || want.Priority is ProcessPriority.BelowNormal))
             {
-                if (_announced.Add(rec.Name)) restored.Add(rec.Name);
+                if (_announced.Add(rec.Name)) newlyThrottled.Add(rec.Name);
             }
             // Success is reported only when the applied priority still matches after the write,
             // since a failed write can clear it.
@@ -262,7 +262,7 @@ public sealed partial class ProcessPolicyTweak : IDynamicTweak
         entry.SetState(st);
         ctx.Checkpoint();
 
-        if (restored.Count > 0) ctx.Log.Add(ActivityLevel.Info, "act.process.throttled", restored.Count);
+        if (newlyThrottled.Count > 0) ctx.Log.Add(ActivityLevel.Info, "act.process.throttled", newlyThrottled.Count);
     }
 
     private static bool IsNew(ProcessEntry p, DateTimeOffset now)
@@ -324,11 +324,11 @@ public sealed partial class ProcessPolicyTweak : IDynamicTweak
             rec.AppliedPriority = priority;
             rec.Inherited = true;
         }
-        /// The memory priority is taken over the same way, but only when the priority was inherited too.
-        if (parent?.AppliedMemoryPriority is { } ceded && rec.OriginalMemoryPriority == ceded && rec.AppliedPriority is not null)
+        // The memory priority is taken over the same way, but only when the priority was inherited too.
+        if (parent?.AppliedMemoryPriority is { } parentMemory && rec.OriginalMemoryPriority == parentMemory && rec.AppliedPriority is not null)
         {
             rec.OriginalMemoryPriority = parent.OriginalMemoryPriority;
-            rec.AppliedMemoryPriority = ceded;
+            rec.AppliedMemoryPriority = parentMemory;
         }
         return rec;
     }
@@ -367,7 +367,7 @@ public sealed partial class ProcessPolicyTweak : IDynamicTweak
                 free ? ThrottleState.HighQos : null,
                 null),
 
-            /// BoostForeground raises the foreground app; without RestoreForegroundApp it is treated like a background app.
+            // BoostForeground raises the foreground app; without RestoreForegroundApp it is treated like a background app.
             ProcessRole.Foreground when _options.BoostForeground => new(
                 normal ? ProcessPriority.AboveNormal : null,
                 null,
@@ -408,7 +408,7 @@ public sealed partial class ProcessPolicyTweak : IDynamicTweak
             {
                 if (pm.TrySetPriority(key, target))
                 {
-                    /// Written directly from here on, no longer only inherited.
+                    // Written directly from here on, no longer only inherited.
                     rec.Inherited = false;
                 }
                 else { ok = false; if (p == rec.OriginalPriority) rec.AppliedPriority = null; }

@@ -106,11 +106,10 @@ public sealed class ServicePauseTweak : ITweak
     public void Revert(JournalEntry entry, TweakContext ctx)
     {
         var state = entry.GetState<State>();
-        var list = state.Stopped;
         var failed = new List<string>();
         // The journal is re-filtered against AllowList, so an edited entry cannot make Revert
         // start any other service.
-        foreach (var name in list.Where(AllowList.Contains))
+        foreach (var name in state.Stopped.Where(AllowList.Contains))
         {
             var info = ctx.Platform.Services.Query(name);
             if (info == null) continue; // uninstalled since
