@@ -12,7 +12,7 @@ namespace BrileTia.App.ViewModels;
 public sealed class ActivityViewModel : ObservableObject
 {
     /// <summary>As many entries as the log keeps in memory.</summary>
-    private const int Shown = 500;
+    private const int MaxItems = 500;
 
     /// <summary>
     /// Where a logged argument names something with a text of its own: a restore reason, a tweak
@@ -32,7 +32,7 @@ public sealed class ActivityViewModel : ObservableObject
     public void Add(ActivityEntry entry)
     {
         Items.Insert(0, new ActivityItemViewModel(entry));
-        while (Items.Count > Shown) Items.RemoveAt(Items.Count - 1);
+        while (Items.Count > MaxItems) Items.RemoveAt(Items.Count - 1);
     }
 
     /// <summary>

@@ -131,9 +131,6 @@ public sealed class AppListsViewModel : ObservableObject
     private static string Count(int n) => n.ToString(System.Globalization.CultureInfo.InvariantCulture);
     private int GameCount() => ScanViewModel.CountGames(_host.Settings);
 
-    private static HashSet<string> NotGames(AppSettings s)
-        => new(s.NotGames.Select(ProcessLists.NormalizeUserEntry), StringComparer.OrdinalIgnoreCase);
-
     /// Builds the visible list for the active tab.
     public void Reload()
     {
@@ -173,8 +170,6 @@ public sealed class AppListsViewModel : ObservableObject
 
     private void FillGames(AppSettings s)
     {
-        var not = NotGames(s);
-
         foreach (var n in s.UserGames)
             Rows.Add(AppRowViewModel.User(n, () =>
                 Edit(st => st.UserGames = Without(st.UserGames, n))));
@@ -372,7 +367,7 @@ public sealed class AppListsViewModel : ObservableObject
     {
         reason = "";
         // The tool's own process and Windows core processes are refused on every tab.
-        if (n == "zentera.exe" || ProcessLists.WindowsCore.Contains(n))
+        if (n == AppSettings.SelfExeName || ProcessLists.WindowsCore.Contains(n))
         { reason = "apps.reject.windows"; return false; }
         switch (_tab)
         {
@@ -518,8 +513,8 @@ public sealed class PickRowViewModel
         Title = AppListsViewModel.Pretty(app.Name) + (app.Count > 1 ? " ×" + app.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) : "");
         // At or above 1 GiB the size shows as GB with one decimal, below it as whole MB;
         // 1610612736 bytes gives "1.5 GB", 524288000 gives "500 MB".
-        MemText = app.PrivateBytes >= 1024L * 1024 * 1024
-            ? "\u200E" + (app.PrivateBytes / 1073741824.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " GB"
+        MemText = app.PrivateBytes >= TelemetryViewModel.Gib
+            ? "\u200E" + (app.PrivateBytes / (double)TelemetryViewModel.Gib).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " GB"
             : "\u200E" + (app.PrivateBytes / 1048576.0).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " MB";
         AddCommand = new RelayCommand(add);
     }

@@ -15,7 +15,7 @@ public sealed class LoadoutViewModel : ObservableObject
     private static readonly ModeId[] Order = { ModeId.Gaming, ModeId.Streaming, ModeId.Work, ModeId.Eco };
     private readonly AppHost _host;
     private ModeId _mode;
-    private ModeOptions _o = new();
+    private ModeOptions _options = new();
     public ObservableCollection<PerkViewModel> Perks { get; } = new();
 
     public LoadoutViewModel(AppHost host, ModeId mode)
@@ -45,7 +45,7 @@ public sealed class LoadoutViewModel : ObservableObject
     public SolidColorBrush ModeBrush => AccentPalette.Brush(AccentPalette.For(_mode));
     public string Summary => Loc.Format("lo.summary", Perks.Count(p => p.IsOn), Perks.Count);
     public string ShortSummary => Loc.Get("big." + _mode.ToString()) + " · " + Perks.Count(p => p.IsOn) + "/" + Perks.Count
-        + (_mode == ModeId.Gaming ? " · MAX " + Loc.Get(_o.Max ? "pv.on" : "pv.off") : "");
+        + (_mode == ModeId.Gaming ? " · MAX " + Loc.Get(_options.Max ? "pv.on" : "pv.off") : "");
     public string Description => Loc.Get("mode." + _mode + ".desc");
     public bool IsRunning => _running == _mode;
     // True once the running mode's perks were adjusted; the change is saved at
@@ -61,10 +61,10 @@ public sealed class LoadoutViewModel : ObservableObject
         if (_running == ModeId.Normal) return;
         // A running mode with no saved options falls back to catalog defaults, matching what the
         // activation would have used.
-        var s = _host.Settings.Modes.TryGetValue(_running, out var o) ? o : ModeCatalog.Defaults(_running);
+        var options = _host.Settings.Modes.TryGetValue(_running, out var o) ? o : ModeCatalog.Defaults(_running);
         // Without boosted apps the changed lists have no effect on the running mode, so no
         // re-apply is offered.
-        if (s.BoostApps.Count == 0) return;
+        if (options.BoostApps.Count == 0) return;
         _dirtyWhileRunning = true;
         OnPropertyChanged(nameof(ShowReapply));
     }
@@ -85,12 +85,12 @@ public sealed class LoadoutViewModel : ObservableObject
         _mode = mode;
         // Editing works on a clone so the stored settings change only through Save, never by live
         // mutation.
-        _o = _host.Settings.OptionsFor(mode).Clone();
+        _options = _host.Settings.OptionsFor(mode).Clone();
         Rebuild();
         OnPropertyChanged(string.Empty);
     }
 
-    private void Reset() { _o = ModeCatalog.Defaults(_mode); Changed(); Rebuild(); OnPropertyChanged(string.Empty); }
+    private void Reset() { _options = ModeCatalog.Defaults(_mode); Changed(); Rebuild(); OnPropertyChanged(string.Empty); }
 
     private void Rebuild()
     {
@@ -102,69 +102,69 @@ public sealed class LoadoutViewModel : ObservableObject
         var defaultPower = ModeCatalog.Defaults(_mode).Power == PowerTarget.Efficiency
             ? PowerTarget.Efficiency : PowerTarget.Performance;
         if (_mode == ModeId.Gaming)
-            Perks.Add(Simple("max", "PkMax", () => _o.Max, v => _o.Max = v, "pg.game"));
+            Perks.Add(Simple("max", "PkMax", () => _options.Max, v => _options.Max = v, "pg.game"));
 
         // In Gaming the MAX perk already opens the game group, so priority carries no
         // group title there.
         Perks.Add(new PerkViewModel(this, "priority", "PkPrio", _mode == ModeId.Gaming ? null : "pg.game",
-            () => _o.GamePriority is not null,
-            on => _o.GamePriority = on ? (ModeCatalog.Defaults(_mode).GamePriority ?? ProcessPriority.High) : null,
-            () => _o.GamePriority is { } p ? Loc.Get("pv." + p) : Loc.Get("pv.off"),
-            () => _o.GamePriority = _o.GamePriority == ProcessPriority.AboveNormal ? ProcessPriority.High : ProcessPriority.AboveNormal));
-        Perks.Add(Simple("highqos", "PkShield", () => _o.GameHighQos, v => _o.GameHighQos = v));
+            () => _options.GamePriority is not null,
+            on => _options.GamePriority = on ? (ModeCatalog.Defaults(_mode).GamePriority ?? ProcessPriority.High) : null,
+            () => _options.GamePriority is { } p ? Loc.Get("pv." + p) : Loc.Get("pv.off"),
+            () => _options.GamePriority = _options.GamePriority == ProcessPriority.AboveNormal ? ProcessPriority.High : ProcessPriority.AboveNormal));
+        Perks.Add(Simple("highqos", "PkShield", () => _options.GameHighQos, v => _options.GameHighQos = v));
         // Boosted apps come from the user's streaming list, or from the Streaming defaults when
         // that list is empty; a fresh list is made so options never share it with settings.
         static List<string> StreamingApps(AppSettings s) => s.StreamingApps.Count > 0
             ? new(s.StreamingApps) : [.. ModeCatalog.Defaults(ModeId.Streaming).BoostApps];
         Perks.Add(new PerkViewModel(this, "boostapps", "PkCast", null,
-            () => _o.BoostApps.Count > 0,
-            on => _o.BoostApps = on ? StreamingApps(s) : [],
-            () => _o.BoostApps.Count > 0 ? Loc.Count("pv.apps", _o.BoostApps.Count) : Loc.Get("pv.off")));
+            () => _options.BoostApps.Count > 0,
+            on => _options.BoostApps = on ? StreamingApps(s) : [],
+            () => _options.BoostApps.Count > 0 ? Loc.Count("pv.apps", _options.BoostApps.Count) : Loc.Get("pv.off")));
         Perks.Add(new PerkViewModel(this, "closeapps", "PkX", null,
-            () => _o.CloseListedApps,
-            on => _o.CloseListedApps = on,
-            () => _o.CloseListedApps ? Loc.Count("pv.apps", s.CloseList.Count) : Loc.Get("pv.off")));
+            () => _options.CloseListedApps,
+            on => _options.CloseListedApps = on,
+            () => _options.CloseListedApps ? Loc.Count("pv.apps", s.CloseList.Count) : Loc.Get("pv.off")));
         Perks.Add(new PerkViewModel(this, "freeze", "PkSnow", "pg.bg",
-            () => _o.FreezeBackground,
-            on => _o.FreezeBackground = on,
-            () => _o.FreezeBackground ? Loc.Count("pv.apps", s.FreezeNames().Count) : Loc.Get("pv.off")));
-        Perks.Add(Simple("ecoqos", "PkEco", () => _o.ThrottleBackground, v => _o.ThrottleBackground = v));
-        Perks.Add(Simple("bgprio", "PkDown", () => _o.LowerBackgroundPriority, v => _o.LowerBackgroundPriority = v));
-        Perks.Add(Simple("bgmem", "PkMem", () => _o.LowerBackgroundMemoryPriority, v => _o.LowerBackgroundMemoryPriority = v));
-        Perks.Add(Simple("restorefg", "PkFront", () => _o.RestoreForegroundApp, v => _o.RestoreForegroundApp = v));
-        Perks.Add(Simple("boostfg", "PkPrio", () => _o.BoostForeground, v => _o.BoostForeground = v));
+            () => _options.FreezeBackground,
+            on => _options.FreezeBackground = on,
+            () => _options.FreezeBackground ? Loc.Count("pv.apps", s.FreezeNames().Count) : Loc.Get("pv.off")));
+        Perks.Add(Simple("ecoqos", "PkEco", () => _options.ThrottleBackground, v => _options.ThrottleBackground = v));
+        Perks.Add(Simple("bgprio", "PkDown", () => _options.LowerBackgroundPriority, v => _options.LowerBackgroundPriority = v));
+        Perks.Add(Simple("bgmem", "PkMem", () => _options.LowerBackgroundMemoryPriority, v => _options.LowerBackgroundMemoryPriority = v));
+        Perks.Add(Simple("restorefg", "PkFront", () => _options.RestoreForegroundApp, v => _options.RestoreForegroundApp = v));
+        Perks.Add(Simple("boostfg", "PkPrio", () => _options.BoostForeground, v => _options.BoostForeground = v));
         Perks.Add(new PerkViewModel(this, "power", "PkCpu", "pg.sys",
-            () => _o.Power != PowerTarget.Unchanged,
-            on => _o.Power = on ? defaultPower : PowerTarget.Unchanged,
-            () => _o.Power switch
+            () => _options.Power != PowerTarget.Unchanged,
+            on => _options.Power = on ? defaultPower : PowerTarget.Unchanged,
+            () => _options.Power switch
             {
                 PowerTarget.Unchanged => Loc.Get("pv.off"),
                 PowerTarget.Efficiency => Loc.Get("pv.eco"),
                 PowerTarget.BestPerformanceMode => Loc.Get("pv.slider"),
                 _ => Loc.Get("pv.perf"),
             }));
-        Perks.Add(Simple("gamemode", "PkPad", () => _o.EnsureWindowsGameMode, v => _o.EnsureWindowsGameMode = v));
-        Perks.Add(Simple("recording", "PkRec", () => _o.DisableBackgroundRecording, v => _o.DisableBackgroundRecording = v));
+        Perks.Add(Simple("gamemode", "PkPad", () => _options.EnsureWindowsGameMode, v => _options.EnsureWindowsGameMode = v));
+        Perks.Add(Simple("recording", "PkRec", () => _options.DisableBackgroundRecording, v => _options.DisableBackgroundRecording = v));
         Perks.Add(Service("wsearch", "WSearch", elevated));
         Perks.Add(Service("diagtrack", "DiagTrack", elevated));
         Perks.Add(Service("sysmain", "SysMain", elevated));
         Perks.Add(new PerkViewModel(this, "updates", "PkSvc", null,
-            () => ServicePauseTweak.UpdateServices.All(u => _o.PauseServices.Contains(u, StringComparer.OrdinalIgnoreCase)),
+            () => ServicePauseTweak.UpdateServices.All(u => _options.PauseServices.Contains(u, StringComparer.OrdinalIgnoreCase)),
             on =>
             {
                 // Update services are removed and then re-added as a set, so toggling never leaves
                 // duplicates or a partial set.
-                var rest = _o.PauseServices.Where(x => !ServicePauseTweak.UpdateServices.Contains(x, StringComparer.OrdinalIgnoreCase)).ToList();
+                var rest = _options.PauseServices.Where(x => !ServicePauseTweak.UpdateServices.Contains(x, StringComparer.OrdinalIgnoreCase)).ToList();
                 if (on) rest.AddRange(ServicePauseTweak.UpdateServices);
-                _o.PauseServices = rest;
+                _options.PauseServices = rest;
             },
-            () => ServicePauseTweak.UpdateServices.All(u => _o.PauseServices.Contains(u, StringComparer.OrdinalIgnoreCase))
+            () => ServicePauseTweak.UpdateServices.All(u => _options.PauseServices.Contains(u, StringComparer.OrdinalIgnoreCase))
                 ? Loc.Get(elevated ? "pv.on" : "pv.admin") : Loc.Get("pv.off"), needsAdmin: !elevated));
         Perks.Add(new PerkViewModel(this, "standby", "PkBroom", null,
-            () => _o.SmartStandbyCleanup,
-            on => _o.SmartStandbyCleanup = on,
-            () => _o.SmartStandbyCleanup
-                ? (elevated ? "\u200E" + "< " + _o.StandbyThresholdMb + " MB" : Loc.Get("pv.admin")) : Loc.Get("pv.off"),
+            () => _options.SmartStandbyCleanup,
+            on => _options.SmartStandbyCleanup = on,
+            () => _options.SmartStandbyCleanup
+                ? (elevated ? "\u200E" + "< " + _options.StandbyThresholdMb + " MB" : Loc.Get("pv.admin")) : Loc.Get("pv.off"),
             needsAdmin: !elevated));
     }
 
@@ -172,16 +172,16 @@ public sealed class LoadoutViewModel : ObservableObject
         new(this, key, icon, group, get, set, () => Loc.Get(get() ? "pv.on" : "pv.off"));
 
     private PerkViewModel Service(string key, string service, bool elevated) => new(this, key, "PkSvc", null,
-        () => _o.PauseServices.Contains(service, StringComparer.OrdinalIgnoreCase),
+        () => _options.PauseServices.Contains(service, StringComparer.OrdinalIgnoreCase),
         on =>
         {
             // Matching ignores case, so a differently cased entry is replaced rather than
             // duplicated.
-            var rest = _o.PauseServices.Where(x => !x.Equals(service, StringComparison.OrdinalIgnoreCase)).ToList();
+            var rest = _options.PauseServices.Where(x => !x.Equals(service, StringComparison.OrdinalIgnoreCase)).ToList();
             if (on) rest.Add(service);
-            _o.PauseServices = rest;
+            _options.PauseServices = rest;
         },
-        () => _o.PauseServices.Contains(service, StringComparer.OrdinalIgnoreCase) ? Loc.Get(elevated ? "pv.on" : "pv.admin") : Loc.Get("pv.off"),
+        () => _options.PauseServices.Contains(service, StringComparer.OrdinalIgnoreCase) ? Loc.Get(elevated ? "pv.on" : "pv.admin") : Loc.Get("pv.off"),
         needsAdmin: !elevated);
 
     internal void Changed()
@@ -197,7 +197,7 @@ public sealed class LoadoutViewModel : ObservableObject
         // Mode and a clone are captured now, because the settings update runs later and the user
         // may switch modes or keep editing meanwhile.
         var mode = _mode;
-        var copy = _o.Clone();
+        var copy = _options.Clone();
         _ = _host.UpdateSettingsAsync(s => s.Modes[mode] = copy);
     }
 }

@@ -12,7 +12,7 @@ namespace BrileTia.App.ViewModels;
 public sealed class PreviewViewModel : ObservableObject
 {
     private ModeId _mode = ModeId.Gaming;
-    private ImpactEstimate? _e;
+    private ImpactEstimate? _estimate;
     private ModeResult? _last;
     private bool _running;
 
@@ -23,47 +23,47 @@ public sealed class PreviewViewModel : ObservableObject
     public SolidColorBrush TextBrush => Brushes[_mode].Text;
     public string Badge => Loc.Get(_running ? "pv.running" : "pv.notyet");
 
-    public bool Ready => _e is not null;
+    public bool Ready => _estimate is not null;
 
     /// <summary>Locale-aware arrow symbol.</summary>
     public string Arrow => Loc.Get("sym.arrow");
 
     // ---------- what happens ----------
-    public bool HasFreeze => _e?.AppsToFreeze > 0;
-    public string FreezeRam => _e is null ? "" : Gb(_e.FreezeBytes) + " " + Loc.Get("pv.ram");
+    public bool HasFreeze => _estimate?.AppsToFreeze > 0;
+    public string FreezeRam => _estimate is null ? "" : Gb(_estimate.FreezeBytes) + " " + Loc.Get("pv.ram");
     public string FreezeNames
     {
         get
         {
-            if (_e is null || _e.FreezeNames.Count == 0) return "";
+            if (_estimate is null || _estimate.FreezeNames.Count == 0) return "";
             var shown = new List<string>();
             var used = 0;
-            foreach (var raw in _e.FreezeNames.Select(Short))
+            foreach (var name in _estimate.FreezeNames.Select(Short))
             {
                 // The first name is always shown even if longer than the 28-character budget;
                 // later names stop once the budget would be exceeded.
-                if (shown.Count > 0 && used + raw.Length > 28) break;   // keep it short, always
-                shown.Add(raw);
+                if (shown.Count > 0 && used + name.Length > 28) break;   // keep it short, always
+                shown.Add(name);
                 // Three extra characters per name cover the " · " separator, e.g. "chrome" (6)
                 // then "discord" (7) uses 9 + 10 = 19.
-                used += raw.Length + 3;
+                used += name.Length + 3;
             }
-            var extra = _e.FreezeNames.Count - shown.Count;
+            var extra = _estimate.FreezeNames.Count - shown.Count;
             // Names that did not fit are summarized as a count, e.g. five names with two shown
             // gives " +3".
             return string.Join(" · ", shown) + (extra > 0 ? " +" + extra.ToString(CultureInfo.InvariantCulture) : "");
         }
     }
 
-    public bool HasCalm => _e?.AppsToCalm > 0;
-    public string CalmCpu => _e is null ? "" : Pct(_e.CalmCpuPercent) + " " + Loc.Get("pv.cpu");
+    public bool HasCalm => _estimate?.AppsToCalm > 0;
+    public string CalmCpu => _estimate is null ? "" : Pct(_estimate.CalmCpuPercent) + " " + Loc.Get("pv.cpu");
 
-    public bool HasServices => _e?.ServicesToPause?.Count > 0;
-    public string ServicesTitle => Loc.Count("pv.services", _e?.ServicesToPause.Count ?? 0);
-    public string ServicesText => _e is null ? ""
-        : string.Join(" · ", _e.ServicesToPause.Select(s => Loc.Has("svc." + s) ? Loc.Get("svc." + s) : s));
+    public bool HasServices => _estimate?.ServicesToPause?.Count > 0;
+    public string ServicesTitle => Loc.Count("pv.services", _estimate?.ServicesToPause.Count ?? 0);
+    public string ServicesText => _estimate is null ? ""
+        : string.Join(" · ", _estimate.ServicesToPause.Select(s => Loc.Has("svc." + s) ? Loc.Get("svc." + s) : s));
 
-    public string PowerText => _e?.Power switch
+    public string PowerText => _estimate?.Power switch
     {
         PowerTarget.Performance or PowerTarget.HighPerformance => Loc.Get("pv.power.perf"),
         PowerTarget.Efficiency => Loc.Get("pv.power.eco"),
@@ -71,8 +71,8 @@ public sealed class PreviewViewModel : ObservableObject
     };
 
     /// <summary>True when the app in front is boosted rather than the game itself.</summary>
-    private bool FrontApp => _e is { BoostForeground: true, GamePriority: null }
-                             || (_e is null && _mode == ModeId.Work);
+    private bool FrontApp => _estimate is { BoostForeground: true, GamePriority: null }
+                             || (_estimate is null && _mode == ModeId.Work);
 
     public string PriorityTitle => Loc.Get(FrontApp ? "pv.prio.front" : "pv.prio.game");
     public string PriorityText
@@ -81,23 +81,23 @@ public sealed class PreviewViewModel : ObservableObject
         {
             // The foreground boost is checked first; a game priority, when present, takes
             // precedence through the second branch.
-            if (_e is { BoostForeground: true, GamePriority: null })
+            if (_estimate is { BoostForeground: true, GamePriority: null })
                 return Loc.Get("pv.AboveNormal");
-            return _e?.GamePriority is { } p
-                ? Loc.Get("pv." + p) + (_e.GameHighQos ? " · " + Loc.Get("pv.hiqos") : "")
+            return _estimate?.GamePriority is { } p
+                ? Loc.Get("pv." + p) + (_estimate.GameHighQos ? " · " + Loc.Get("pv.hiqos") : "")
                 : Loc.Get("pv.unchanged");
         }
     }
 
     // ---------- background ----------
-    public string BgNow => _e is null ? "—" : Pct(_e.BackgroundCpuNow);
-    public string BgAfter => _e is null ? "—" : "~" + Pct(_e.BackgroundCpuAfterFreeze);
+    public string BgNow => _estimate is null ? "—" : Pct(_estimate.BackgroundCpuNow);
+    public string BgAfter => _estimate is null ? "—" : "~" + Pct(_estimate.BackgroundCpuAfterFreeze);
     /// <summary>
     /// CPU percent is scaled by 3 so small background loads stay visible; anything at or above
     /// about 33% fills the bar at 100.
     /// </summary>
-    public double BgNowBar => _e is null ? 0 : Math.Clamp(_e.BackgroundCpuNow * 3, 0, 100);
-    public double BgAfterBar => _e is null ? 0 : Math.Clamp(_e.BackgroundCpuAfterFreeze * 3, 0, 100);
+    public double BgNowBar => _estimate is null ? 0 : Math.Clamp(_estimate.BackgroundCpuNow * 3, 0, 100);
+    public double BgAfterBar => _estimate is null ? 0 : Math.Clamp(_estimate.BackgroundCpuAfterFreeze * 3, 0, 100);
 
     // ---------- last time ----------
     public bool HasLast => _last is not null;
@@ -120,17 +120,17 @@ public sealed class PreviewViewModel : ObservableObject
 
     public string Footnote => Loc.Get(ModeCatalog.IsGameMode(_mode) ? "pv.fpsnote" : "pv.note");
 
-    public ImpactEstimate? Estimate => _e;
+    public ImpactEstimate? Estimate => _estimate;
 
-    public string FreezeCount => (_e?.AppsToFreeze ?? 0).ToString(CultureInfo.InvariantCulture);
-    public string CalmCount => (_e?.AppsToCalm ?? 0).ToString(CultureInfo.InvariantCulture);
-    public string FreezeWord => Loc.Get(Loc.Form("pv.apps.word", _e?.AppsToFreeze ?? 0));
-    public string CalmWord => Loc.Get(Loc.Form("pv.apps.word", _e?.AppsToCalm ?? 0));
+    public string FreezeCount => (_estimate?.AppsToFreeze ?? 0).ToString(CultureInfo.InvariantCulture);
+    public string CalmCount => (_estimate?.AppsToCalm ?? 0).ToString(CultureInfo.InvariantCulture);
+    public string FreezeWord => Loc.Get(Loc.Form("pv.apps.word", _estimate?.AppsToFreeze ?? 0));
+    public string CalmWord => Loc.Get(Loc.Form("pv.apps.word", _estimate?.AppsToCalm ?? 0));
 
     public void Show(ModeId mode, ImpactEstimate estimate, ModeResult? last, bool running)
     {
         _mode = mode;
-        _e = estimate;
+        _estimate = estimate;
         _last = last;
         _running = running;
         // Every field changes together, so one empty-name notification refreshes all bindings
@@ -151,8 +151,8 @@ public sealed class PreviewViewModel : ObservableObject
     private static string Pct(double v) => v.ToString("0", CultureInfo.InvariantCulture) + "%";
 
     private static string Gb(long b)
-        => "\u200E" + (b >= 1024L * 1024 * 1024
-            ? (b / (1024.0 * 1024 * 1024)).ToString("0.0", CultureInfo.InvariantCulture) + " GB"
+        => "\u200E" + (b >= TelemetryViewModel.Gib
+            ? (b / (double)TelemetryViewModel.Gib).ToString("0.0", CultureInfo.InvariantCulture) + " GB"
             : (b / (1024.0 * 1024)).ToString("0", CultureInfo.InvariantCulture) + " MB");
 
     internal static string Ago(DateTimeOffset at)

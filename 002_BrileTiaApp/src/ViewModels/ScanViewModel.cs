@@ -178,7 +178,7 @@ public sealed class ScanViewModel : ObservableObject
         var frozenNow = new HashSet<string>(state.Summary.FrozenNameList, StringComparer.OrdinalIgnoreCase);
         // Unlisted apps count as calmed while the engine is throttling
         // outside the normal mode.
-        bool yielding = state.ActiveMode != Core.Modes.ModeId.Normal && state.Summary.ProcessesThrottled > 0;
+        bool throttling = state.ActiveMode != Core.Modes.ModeId.Normal && state.Summary.ProcessesThrottled > 0;
 
         var rows = (scanned.Count > 0 ? scanned : s.BackgroundTop).ToList();
         // Everything frozen keeps a row, even when the listing missed it.
@@ -191,7 +191,7 @@ public sealed class ScanViewModel : ObservableObject
             : rows.OrderByDescending(r => r.CpuPercent).ThenByDescending(r => r.PrivateBytes).ToList();
         _listed = rows.Count;
         // The names the full list carried, before it is cut to the first rows.
-        var hadResults = new HashSet<string>(rows.Select(r => r.Name), StringComparer.OrdinalIgnoreCase);
+        var listedNames = new HashSet<string>(rows.Select(r => r.Name), StringComparer.OrdinalIgnoreCase);
         if (!_showAll && rows.Count > FirstRows) rows = rows.Take(FirstRows).ToList();
 
         // Walks backwards so RemoveAt does not shift the rows still to be checked.
@@ -202,7 +202,7 @@ public sealed class ScanViewModel : ObservableObject
                 continue;
             // A row no longer shown goes, unless it is the selected one and
             // the full list still carries it (or there was no listing to tell).
-            if (!Items[i].IsSelected || (scanned.Count != 0 && !hadResults.Contains(name)))
+            if (!Items[i].IsSelected || (scanned.Count != 0 && !listedNames.Contains(name)))
                 Items.RemoveAt(i);
         }
 
@@ -224,7 +224,7 @@ public sealed class ScanViewModel : ObservableObject
                     ProcessRole.Protected => AppStatus.Protected,
                     _ => protectedNow.Contains(key) ? AppStatus.Protected
                        : freezeNow.Contains(key) && !ProcessLists.NeverFreeze.Contains(key) ? AppStatus.FreezeListed
-                       : yielding ? AppStatus.Calmed : AppStatus.None,
+                       : throttling ? AppStatus.Calmed : AppStatus.None,
                 };
             var item = Items.FirstOrDefault(x => string.Equals(x.Name, r.Name, StringComparison.OrdinalIgnoreCase));
             if (item is null) { item = new ScanItemViewModel(this, r.Name); Items.Add(item); }
@@ -279,19 +279,19 @@ public sealed class ScanViewModel : ObservableObject
     internal void Freeze(ScanItemViewModel i)
     {
         i.SetPending(AppStatus.FreezeListed);
-        Then(_host.FreezeAppAsync(i.Name));
+        AnnounceAfter(_host.FreezeAppAsync(i.Name));
     }
 
     internal void Unfreeze(ScanItemViewModel i)
     {
         i.SetPending(AppStatus.None);
-        Then(_host.UnfreezeAppAsync(i.Name));
+        AnnounceAfter(_host.UnfreezeAppAsync(i.Name));
     }
 
     internal void Protect(ScanItemViewModel i)
     {
         i.SetPending(AppStatus.Protected);
-        Then(_host.IgnoreAppAsync(i.Name));
+        AnnounceAfter(_host.IgnoreAppAsync(i.Name));
     }
 
     /// <summary>Quit the app.</summary>
@@ -316,7 +316,7 @@ public sealed class ScanViewModel : ObservableObject
         i.SetCloseList(on);
         // The row flips now; the next sample corrects it from the saved close list if the edit
         // does not take.
-        Then(_host.EditListsAsync(s =>
+        AnnounceAfter(_host.EditListsAsync(s =>
         {
             // Matching goes by the normalised entry, so old spellings of the same app are removed
             // too and the list never holds it twice.
@@ -341,7 +341,7 @@ public sealed class ScanViewModel : ObservableObject
         string n = ProcessLists.NormalizeUserEntry(i.Name);
         // A game counts as protected until the next sample shows its real role.
         i.SetPending(AppStatus.Protected);
-        Then(_host.EditListsAsync(s =>
+        AnnounceAfter(_host.EditListsAsync(s =>
         {
             // Contains here compares raw entries; other lists are compared in normalised form.
             if (!s.UserGames.Contains(n, StringComparer.OrdinalIgnoreCase))
@@ -359,7 +359,7 @@ public sealed class ScanViewModel : ObservableObject
 
     /// <summary>Wait for a list change to apply, then tell listeners;
     /// a failed change is not announced.</summary>
-    private async void Then(Task change)
+    private async void AnnounceAfter(Task change)
     {
         try { await change; }
         catch (Exception) { return; }

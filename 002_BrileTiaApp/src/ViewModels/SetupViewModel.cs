@@ -109,7 +109,7 @@ public sealed class SetupViewModel : ObservableObject
            (names.Count > max ? " +" + (names.Count - max).ToString(CultureInfo.InvariantCulture) : "");
 
     /// <summary>First results can land while the picker is still standing up its window — this is the
-    /// second half of the join (<see cref="OnboardingViewModel.OnScanned"/>).</summary>
+    /// second half of the join (<see cref="WidgetViewModel.OnLibraryScanned"/>).</summary>
     public void OnScanned(LibraryScanResult result)
     {
         _result = result;

@@ -163,9 +163,9 @@ public sealed partial class TelemetryViewModel : ObservableObject
     private ComparisonResult _cmp = ComparisonResult.Idle;
     internal static string Pct(double v) => v.ToString("0", CultureInfo.InvariantCulture) + "%";
     /// <summary>
-    /// 1073741824 is 2^30 bytes, so 17179869184 bytes shows as "16.0".
+    /// One GiB is 2^30 bytes, so 17179869184 bytes shows as "16.0".
     /// </summary>
-    internal static string Gb(long bytes) => (bytes / 1073741824.0).ToString("0.0", CultureInfo.InvariantCulture);
+    internal static string Gb(long bytes) => (bytes / (double)Gib).ToString("0.0", CultureInfo.InvariantCulture);
 
     /// <summary>The telemetry compares itself at every sample now. Two guards: the same result object
     /// is skipped OUTRIGHT (not even touching the collections), and the count is validated before

@@ -489,26 +489,26 @@ public sealed class WidgetViewModel : ObservableObject
         // The mini cells feed both the compact face and the Live leaf.
         if (Active() || _compact)
         {
-            Mini[0].Set(Loc.Get("cell.cpu"), P0(s.CpuPercent), "%", null, false, s.CpuPercent);
-            Mini[1].Set(Loc.Get("mon.gpu"), P0(s.GpuPercent), "%", null, false, s.GpuPercent);
-            Mini[2].Set(Loc.Get("cell.ram"), P0(s.RamPercent), "%", null, false, s.RamPercent);
-            Mini[3].Set(Loc.Get("cell.bg"), P0(s.BackgroundCpuPercent), "%", null, false, s.BackgroundCpuPercent);
+            Mini[0].Set(Loc.Get("cell.cpu"), Whole(s.CpuPercent), "%", null, false, s.CpuPercent);
+            Mini[1].Set(Loc.Get("mon.gpu"), Whole(s.GpuPercent), "%", null, false, s.GpuPercent);
+            Mini[2].Set(Loc.Get("cell.ram"), Whole(s.RamPercent), "%", null, false, s.RamPercent);
+            Mini[3].Set(Loc.Get("cell.bg"), Whole(s.BackgroundCpuPercent), "%", null, false, s.BackgroundCpuPercent);
         }
 
         if (!Active()) return;
         // Each mode shows the readings it acts on; game modes fall through to frame-rate cells.
         if (_active == ModeId.Eco)
         {
-            Cells[0].Set(Loc.Get("cell.cpu"), P0(s.CpuPercent), "%");
-            Cells[1].Set(Loc.Get("cell.bgcpu"), P0(s.BackgroundCpuPercent), "%", Delta(MetricId.BackgroundCpu), lowerIsBetter: true);
+            Cells[0].Set(Loc.Get("cell.cpu"), Whole(s.CpuPercent), "%");
+            Cells[1].Set(Loc.Get("cell.bgcpu"), Whole(s.BackgroundCpuPercent), "%", Delta(MetricId.BackgroundCpu), lowerIsBetter: true);
             Cells[2].Set(Loc.Get("cell.ram"), TelemetryViewModel.Gb(s.RamUsedBytes), "GB", Delta(MetricId.RamUsed), lowerIsBetter: true);
             return;
         }
 
         if (_active == ModeId.Work)
         {
-            Cells[0].Set(Loc.Get("cell.cpu"), P0(s.CpuPercent), "%", Delta(MetricId.Cpu), lowerIsBetter: true);
-            Cells[1].Set(Loc.Get("cell.bgcpu"), P0(s.BackgroundCpuPercent), "%", Delta(MetricId.BackgroundCpu), lowerIsBetter: true);
+            Cells[0].Set(Loc.Get("cell.cpu"), Whole(s.CpuPercent), "%", Delta(MetricId.Cpu), lowerIsBetter: true);
+            Cells[1].Set(Loc.Get("cell.bgcpu"), Whole(s.BackgroundCpuPercent), "%", Delta(MetricId.BackgroundCpu), lowerIsBetter: true);
             Cells[2].Set(Loc.Get("cell.calmed"), (_state?.Summary.AppsThrottled ?? 0).ToString(CultureInfo.InvariantCulture), "");
             return;
         }
@@ -517,7 +517,7 @@ public sealed class WidgetViewModel : ObservableObject
         Cells[0].Set("FPS", s.Fps?.ToString("0", CultureInfo.InvariantCulture) ?? "—", "", Delta(MetricId.Fps));
         Cells[1].Set(Loc.Get("cell.low"), s.FpsOnePercentLow?.ToString("0", CultureInfo.InvariantCulture) ?? "—", "",
             Delta(MetricId.FpsOnePercentLow));
-        Cells[2].Set(Loc.Get("cell.bgcpu"), P0(s.BackgroundCpuPercent), "%", Delta(MetricId.BackgroundCpu),
+        Cells[2].Set(Loc.Get("cell.bgcpu"), Whole(s.BackgroundCpuPercent), "%", Delta(MetricId.BackgroundCpu),
             lowerIsBetter: true);
     }
 
@@ -621,8 +621,8 @@ public sealed class WidgetViewModel : ObservableObject
         return title.Replace('_', ' ').Replace('-', ' ').ToUpperInvariant();
     }
 
-    private static string P(double v) => v.ToString("0", CultureInfo.InvariantCulture) + "%";
-    private static string P0(double v) => v.ToString("0", CultureInfo.InvariantCulture);
+    private static string Pct(double v) => v.ToString("0", CultureInfo.InvariantCulture) + "%";
+    private static string Whole(double v) => v.ToString("0", CultureInfo.InvariantCulture);
 
     private void RefreshTexts()
     {
@@ -893,10 +893,10 @@ public sealed class WidgetViewModel : ObservableObject
     }
 
     public string TelemetrySummary => Telemetry.Latest is { } s
-        ? Loc.Format("sum.tele", P(s.CpuPercent), P(s.GpuPercent), P(s.RamPercent))
+        ? Loc.Format("sum.tele", Pct(s.CpuPercent), Pct(s.GpuPercent), Pct(s.RamPercent))
         : "—";
 
-    public string TelemetryShort => Telemetry.Latest is { } s ? Loc.Format("sum.tele.short", P(s.CpuPercent), P(s.GpuPercent)) : "—";
+    public string TelemetryShort => Telemetry.Latest is { } s ? Loc.Format("sum.tele.short", Pct(s.CpuPercent), Pct(s.GpuPercent)) : "—";
 
     // The running comparison, or else the shown mode's last stored result.
     public string CompareSummary
@@ -918,7 +918,7 @@ public sealed class WidgetViewModel : ObservableObject
                 var line = last.FpsDelta is { } d
                     ? "FPS " + ModeItemViewModel.Signed(d, "0", "")
                     : last is { BackgroundCpuBefore: { } b, BackgroundCpuAfter: { } a }
-                        ? Loc.Get("pv.bg") + " " + P(b) + Loc.Get("sym.arrow") + P(a)
+                        ? Loc.Get("pv.bg") + " " + Pct(b) + Loc.Get("sym.arrow") + Pct(a)
                         : "";
                 if (line.Length > 0)
                     return Loc.Format("sum.cmp.last", line, PreviewViewModel.Ago(last.At));
@@ -980,7 +980,7 @@ public sealed class WidgetViewModel : ObservableObject
     }
 
     public string LockTip => Loc.Get(_locked ? "w.unlock" : "w.lock");
-    /// <summary>The padlock geometry from ShellStyles — a locked window reads "locked" at a glance.</summary>
+    /// <summary>The padlock geometry from App.xaml — a locked window reads "locked" at a glance.</summary>
     public Geometry LockIcon =>
         Application.Current?.TryFindResource(_locked ? "IcoLock" : "IcoUnlock") as Geometry ?? Geometry.Empty;
 }
