@@ -122,11 +122,11 @@ public partial class App : Application
             _vm.OnEngineChanged(_host.Engine.State);
             _vm.OnGameChanged(_host.Auto.CurrentGame);
 
-            var st = _host.Settings;
-            _widget = new BrileTia.App.Views.WidgetWindow(_vm, st.WidgetX, st.WidgetY, st.WidgetWidth, st.WidgetHeight);
+            var settings = _host.Settings;
+            _widget = new WidgetWindow(_vm, settings.WidgetX, settings.WidgetY, settings.WidgetWidth, settings.WidgetHeight);
             _widget.CloseRequested += OnCloseRequested;
-            _widget.SizeSaved += (w, h) => _host.UpdateSettingsAsync(s2 => { s2.WidgetWidth = w; s2.WidgetHeight = h; });
-            _widget.PositionChanged += (x, y) => _host.UpdateSettingsAsync(s2 => { s2.WidgetX = x; s2.WidgetY = y; });
+            _widget.SizeSaved += (w, h) => _host.UpdateSettingsAsync(s => { s.WidgetWidth = w; s.WidgetHeight = h; });
+            _widget.PositionChanged += (x, y) => _host.UpdateSettingsAsync(s => { s.WidgetX = x; s.WidgetY = y; });
             _widget.MouseEnter += (_, _) => { _pointerOver = true; UpdateEfficiency(); };
             _widget.MouseLeave += (_, _) => { _pointerOver = false; UpdateEfficiency(); };
             _widget.Activated += (_, _) => UpdateEfficiency();
@@ -137,7 +137,7 @@ public partial class App : Application
             _tray.SetMode(_vm.ActiveMode);
 
             // Starting hidden needs both the --tray switch and the StartMinimized setting.
-            _userHidden = switches.Contains("--tray") && st.StartMinimized;
+            _userHidden = switches.Contains("--tray") && settings.StartMinimized;
             // The window handle is created before HotKeys and ForegroundWatcher, which take the
             // widget, are constructed.
             _widget.EnsureHandleCreated();
@@ -163,7 +163,7 @@ public partial class App : Application
 
             // The restore runs at session end directly, since the app may be stopped before
             // ExitApp gets a chance.
-            SessionEnding += (_, ee) => { _sessionEnding = true; _host.RestoreAllNow("session-end", urgent: true); };
+            SessionEnding += (_, _) => { _sessionEnding = true; _host.RestoreAllNow("session-end", urgent: true); };
             _startupComplete = true;
 
             // Signals counted before startup finished are replayed here, quit first. A quit that

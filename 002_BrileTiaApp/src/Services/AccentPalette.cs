@@ -130,20 +130,20 @@ public static class AccentPalette
         };
 
         //The band behind the window, blended toward the accent while a mode is driven.
-        var bandTop = quiet ? Band : Mix(Band, accent, 0.30 * character);
-        // The lower stop takes less accent than the upper one, 0.18 against 0.30 of character, so
+        var bandColor = quiet ? Band : Mix(Band, accent, 0.30 * character);
+        // The dark stop takes less accent than the first one, 0.18 against 0.30 of character, so
         // the darker surface stays darker.
-        var bandBottom = quiet ? BandDark : Mix(BandDark, accent, 0.18 * character);
-        // The gradient runs horizontally despite the top and bottom names. It is solid up to 0.45
+        var bandDarkColor = quiet ? BandDark : Mix(BandDark, accent, 0.18 * character);
+        // The gradient runs horizontally. It is solid up to 0.45
         // and then fades to transparent at the right edge.
         var band = new LinearGradientBrush
         {
             StartPoint = new Point(0, 0),
             EndPoint = new Point(1, 0),
         };
-        band.GradientStops.Add(new GradientStop(bandTop, 0.0));
-        band.GradientStops.Add(new GradientStop(bandBottom, 0.45));
-        band.GradientStops.Add(new GradientStop(Color.FromArgb(0, bandBottom.R, bandBottom.G, bandBottom.B), 1.0));
+        band.GradientStops.Add(new GradientStop(bandColor, 0.0));
+        band.GradientStops.Add(new GradientStop(bandDarkColor, 0.45));
+        band.GradientStops.Add(new GradientStop(Color.FromArgb(0, bandDarkColor.R, bandDarkColor.G, bandDarkColor.B), 1.0));
         band.Freeze();
         dictionary["AccentBand"] = band;
 

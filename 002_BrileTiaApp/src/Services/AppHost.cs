@@ -830,25 +830,25 @@ public sealed class AppHost : IDisposable
         {
             while (_queue.TryTake(out var immediate)) SafeRun(immediate);
 
-            var nowNight = DateTime.UtcNow;
+            var passNow = DateTime.UtcNow;
 
-            if (nowNight >= _nextSample)
+            if (passNow >= _nextSample)
             {
                 SafeRun(SampleOnce);
                 // Detect and Tick run only on sample passes. Their 2 s and 3 s cadences are
                 // therefore rounded up to the sample interval; with 4 s sampling, both run every 4
                 // s.
-                if (nowNight >= _nextDetect) { SafeRun(DetectOnce); _nextDetect = nowNight.AddSeconds(2); }
-                if (nowNight >= _nextTick) { SafeRun(Engine.Tick); _nextTick = nowNight.AddSeconds(3); }
-                if (nowNight >= _nextRetry)
+                if (passNow >= _nextDetect) { SafeRun(DetectOnce); _nextDetect = passNow.AddSeconds(2); }
+                if (passNow >= _nextTick) { SafeRun(Engine.Tick); _nextTick = passNow.AddSeconds(3); }
+                if (passNow >= _nextRetry)
                 {
-                    _nextRetry = nowNight.AddSeconds(60);
+                    _nextRetry = passNow.AddSeconds(60);
                     if (Engine.State.PendingRestoreCount > 0) SafeRun(() => Engine.RetryRestore());
                 }
                 // The interval is chosen after this pass's sample and detection, so a newly
                 // detected game or boost shortens the very next wait.
                 _intervalSeconds = NextInterval();
-                _nextSample = nowNight.AddSeconds(_intervalSeconds);
+                _nextSample = passNow.AddSeconds(_intervalSeconds);
             }
 
             // Wait for either the next work item or the next scheduled sample.
@@ -939,14 +939,14 @@ public sealed class AppHost : IDisposable
         if (action == AutoAction.Activate)
         {
             var target = Settings.AutoModeTarget;
-            var candidateBefore = _platform.Clock.UtcNow;
+            var before = _platform.Clock.UtcNow;
             BusyChanged?.Invoke(true);
             EngineState state;
             try { state = Engine.Activate(target, "auto:" + Auto.CurrentGame?.Name); }
             finally { BusyChanged?.Invoke(false); }
             // A comparison starts only if the engine actually reached the target mode.
             if (state.ActiveMode == target)
-                Comparison.Start(target, candidateBefore, _platform.Clock.UtcNow,
+                Comparison.Start(target, before, _platform.Clock.UtcNow,
                     ComparisonKind.GameLaunch, Auto.CurrentGames, _fps);
         }
         else if (action == AutoAction.DeactivateClean)
