@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using BrileTia.Core.Abstractions;
 using BrileTia.Platform.Windows.Native;
 
 namespace BrileTia.Platform.Windows;
@@ -21,13 +22,13 @@ public static class SelfPolicy
             var throttle = new NativeMethods.PROCESS_POWER_THROTTLING_STATE
             {
                 Version = 1,
-                ControlMask = 5, // execution speed | ignore timer resolution
-                StateMask = (uint)(on ? 5 : 0),
+                ControlMask = ThrottleMasks.ExecutionSpeed | ThrottleMasks.IgnoreTimerResolution,
+                StateMask = on ? ThrottleMasks.ExecutionSpeed | ThrottleMasks.IgnoreTimerResolution : 0,
             };
             // Only the throttling result is reported; a failed memory-priority change leaves the
             // return value unaffected.
-            bool cpu = NativeMethods.SetProcessInformationRaw(
-                process, 4, // ProcessPowerThrottling
+            bool throttleSet = NativeMethods.SetProcessInformationRaw(
+                process, NativeMethods.ProcessPowerThrottling,
                 ref throttle, (uint)Marshal.SizeOf<NativeMethods.PROCESS_POWER_THROTTLING_STATE>());
 
             var memory = new NativeMethods.MEMORY_PRIORITY_INFORMATION
@@ -38,7 +39,7 @@ public static class SelfPolicy
                 process, 0, // ProcessMemoryPriority
                 ref memory, (uint)Marshal.SizeOf<NativeMethods.MEMORY_PRIORITY_INFORMATION>());
 
-            return cpu;
+            return throttleSet;
         }
         catch (Exception ex) when (ex is EntryPointNotFoundException or DllNotFoundException)
         {

@@ -153,9 +153,8 @@ public sealed class WindowsPowerManager : IPowerManager
                 Guid ac = mode.Ac;
                 if (NativeMethods.PowerSetUserConfiguredACPowerMode(ref ac) != NativeMethods.ERROR_SUCCESS)
                     return false;
-                if (mode.Dc is { } dcGuid)
+                if (mode.Dc is { } dc)
                 {
-                    Guid dc = dcGuid;
                     if (NativeMethods.PowerSetUserConfiguredDCPowerMode(ref dc) != NativeMethods.ERROR_SUCCESS)
                         return false;
                 }

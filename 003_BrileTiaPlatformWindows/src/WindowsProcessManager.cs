@@ -7,7 +7,6 @@ namespace BrileTia.Platform.Windows;
 
 public sealed class WindowsProcessManager : IProcessManager
 {
-    private const uint ThrottleIgnoreTimerResolution = 0x4;
     private const long WsCaption = 0xC00000;
 
     private nint _buffer;
@@ -92,7 +91,7 @@ public sealed class WindowsProcessManager : IProcessManager
                 (int)current.SessionId,
                 current.CreateTime,
                 current.UserTime + current.KernelTime,
-                (long)current.WorkingSetPrivateSize,
+                current.WorkingSetPrivateSize,
                 (long)current.WorkingSetSize.ToUInt64(),
                 (int)current.NumberOfThreads,
                 (int)current.HandleCount));
@@ -220,10 +219,10 @@ public sealed class WindowsProcessManager : IProcessManager
             if (NativeMethods.SetProcessInformation(handle, NativeMethods.ProcessPowerThrottling, ref state, size))
                 return true;
             // A retry is only worth it when the rejected request set the timer-resolution bit.
-            if ((masks.Control & ThrottleIgnoreTimerResolution) == 0) return false;
+            if ((masks.Control & ThrottleMasks.IgnoreTimerResolution) == 0) return false;
             // Retry without the timer-resolution bit, which some builds refuse.
-            state.ControlMask &= ~ThrottleIgnoreTimerResolution;
-            state.StateMask &= ~ThrottleIgnoreTimerResolution;
+            state.ControlMask &= ~ThrottleMasks.IgnoreTimerResolution;
+            state.StateMask &= ~ThrottleMasks.IgnoreTimerResolution;
             return NativeMethods.SetProcessInformation(handle, NativeMethods.ProcessPowerThrottling, ref state, size);
         }
         catch (EntryPointNotFoundException)
@@ -286,7 +285,7 @@ public sealed class WindowsProcessManager : IProcessManager
         return NativeMethods.GetProcessTimes(handle, out var created, out _, out _, out _) &&
                created == key.CreateTimeTicks &&
                NativeMethods.GetExitCodeProcess(handle, out var code) &&
-               code == NativeMethods.StatusPending;
+               code == NativeMethods.StillActive;
     }
 
     /// <summary>
@@ -343,9 +342,9 @@ public sealed class WindowsProcessManager : IProcessManager
             }, nint.Zero);
         }
 
-        // exclusive stays true when the window rect or monitor info cannot be read. Otherwise it
+        // onPrimaryMonitor stays true when the window rect or monitor info cannot be read. Otherwise it
         // only reports whether the window sits on the primary monitor.
-        bool fullscreen = false, exclusive = true;
+        bool fullscreen = false, onPrimaryMonitor = true;
         if (NativeMethods.GetWindowRect(hwnd, out var rect))
         {
             var monitor = NativeMethods.MonitorFromWindow(hwnd, NativeMethods.MonitorDefaultToNearest);
@@ -357,14 +356,14 @@ public sealed class WindowsProcessManager : IProcessManager
             {
                 // The full monitor rect is compared, not the work area, so a borderless window
                 // counts as full screen even though it covers the taskbar.
-                var work = info.rcMonitor;
-                bool coversMonitor = rect.Left <= work.Left && rect.Top <= work.Top &&
-                                     rect.Right >= work.Right && rect.Bottom >= work.Bottom;
+                var monitorRect = info.rcMonitor;
+                bool coversMonitor = rect.Left <= monitorRect.Left && rect.Top <= monitorRect.Top &&
+                                     rect.Right >= monitorRect.Right && rect.Bottom >= monitorRect.Bottom;
                 bool bordered = (NativeMethods.GetWindowStyle(hwnd) & WsCaption) == WsCaption;
                 // A maximized window can cover the monitor while still being a normal window, so
                 // it is excluded.
                 fullscreen = coversMonitor && !bordered && !NativeMethods.IsZoomed(hwnd);
-                exclusive = (info.dwFlags & NativeMethods.MonitorInfoPrimary) != 0;
+                onPrimaryMonitor = (info.dwFlags & NativeMethods.MonitorInfoPrimary) != 0;
             }
         }
         // The shell's D3D full-screen state catches exclusive-mode games that the geometry test
@@ -374,6 +373,6 @@ public sealed class WindowsProcessManager : IProcessManager
 
         var title = new StringBuilder(256);
         NativeMethods.GetWindowText(hwnd, title, title.Capacity);
-        return new ForegroundInfo((int)pid, fullscreen, title.ToString(), exclusive);
+        return new ForegroundInfo((int)pid, fullscreen, title.ToString(), onPrimaryMonitor);
     }
 }

@@ -37,7 +37,7 @@ internal static class Pdh
     [DllImport("pdh.dll", EntryPoint = "PdhCloseQuery")]
     public static extern uint PdhCloseQuery(nint query);
 
-    /// <summary>PDH_STATUS: ERROR_SUCCESS (0) or PDH_CSTATUS_VALID_DATA (1, first/only collection).</summary>
+    /// <summary>CStatus: PDH_CSTATUS_VALID_DATA (0) or PDH_CSTATUS_NEW_DATA (1, first/only collection).</summary>
     public static bool IsValid(uint cstatus) => cstatus is 0 or 1;
 
     // Explicit layout so the union's double shares offset 8, dodging any doubt
